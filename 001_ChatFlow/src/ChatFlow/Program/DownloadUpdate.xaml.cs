@@ -1,0 +1,53 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ChatFlow
+{
+    /// <summary>
+    /// Interaction logic for DownloadUpdate.xaml
+    /// </summary>
+    public partial class DownloadUpdate
+    {
+        private string _url;
+        private static DownloadUpdate _window;
+
+        public DownloadUpdate()
+        {
+            InitializeComponent();
+            button1.Focus();
+            CheckBox1.IsChecked = Settings.Values.CheckForUpdates;
+        }
+
+        public static void Show(string url)
+        {
+            if (_window == null)
+            {
+                _window = new DownloadUpdate();
+                _window._url = url;
+            }
+            if (_window.WindowState == WindowState.Minimized)
+                _window.WindowState = WindowState.Normal;
+            _window.Show();
+            _window.BringIntoView();
+            _window.Focus();
+        }
+
+        private void button1_Click(object sender, RoutedEventArgs e)
+        {
+            Process.Start(_url);
+            Close();
+        }
+
+        private void button2_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void CheckBox1_Click(object sender, RoutedEventArgs e)
+        {
+            Settings.Values.CheckForUpdates = CheckBox1.IsChecked.Value;
+            Settings.Save();
+        }
+    }
+}
