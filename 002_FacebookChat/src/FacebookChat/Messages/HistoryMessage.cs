@@ -9,7 +9,7 @@ namespace FacebookChat.Messages
 			_from = from;
 			_to = to;
 			_text = MessageText;
-			_time = Time.FromUnixTimestamp(UnixTime, true);
+			_time = Unix.Time.FromUnixTimestamp(UnixTime, true);
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace FacebookChat.Messages
 			_from = from;
 			_to = to;
 			_id = messageID;
-			_time = Time.FromUnixTimestamp(lngUnixTime, true);
+			_time = Unix.Time.FromUnixTimestamp(lngUnixTime, true);
 		}
 	}
 }
