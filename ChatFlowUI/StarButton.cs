@@ -1,0 +1,36 @@
+using System;
+using System.Globalization;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
+
+namespace ChatFlowUI
+{
+	/// <summary>
+	/// The favourite star of a contact (its DataContext): filled when Starred, shown as Skin.StarVisibilty says.
+	/// </summary>
+	public class StarButton : ContentControl
+	{
+		public StarButton()
+		{
+			TextBlock star = new TextBlock { Foreground = Brushes.Goldenrod, Cursor = System.Windows.Input.Cursors.Hand };
+			star.SetBinding(TextBlock.TextProperty, new Binding("Starred") { Converter = new StarConverter() });
+			Content = star;
+			SetBinding(VisibilityProperty, new Binding { Path = new PropertyPath("(0)", typeof(Skin).GetProperty("StarVisibilty")) });
+		}
+
+		private class StarConverter : IValueConverter
+		{
+			public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+			{
+				return value is bool && (bool)value ? "\u2605" : "\u2606";
+			}
+
+			public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+			{
+				throw new NotSupportedException();
+			}
+		}
+	}
+}
