@@ -423,10 +423,9 @@ def upload_file(self):
     name, data = fields.get("file", (None, b""))
     if not name or not data or len(data) > 1024 * 1024:
         return self.reply(400, "no file")
-    key = secrets.token_hex(4) if fields.get("password", (None, b"0"))[1] == b"1" else None
+    key = secrets.token_hex(4) if self.query.get("password") == "1" else None
     fid = WORLD.next_id()
-    WORLD.files[fid] = {"name": os.path.basename(name), "data": data, "key": key,
-                        "user": fields.get("user", (None, b""))[1].decode("utf-8")}
+    WORLD.files[fid] = {"name": os.path.basename(name), "data": data, "key": key, "user": self.query.get("user", "")}
     url = "http://file.uploads.example/%d/%s" % (fid, quote(WORLD.files[fid]["name"]))
     self.reply(200, url + ("?key=" + key if key else ""), "text/plain")
 

@@ -561,13 +561,13 @@ namespace ChatFlow
                     {
                         switch (e.FailedReason)
                         {
-                            case EMessageFailedReason.Offline:
+                            case EMessageFailedReason.ContactOffline:
                                 uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + String.Format(Translate.T("IMWindow", "FailedOff"), StripHTML(Contact.FirstName)) + "</Run>");
                                 break;
-                            case EMessageFailedReason.TooMuchText:
+                            case EMessageFailedReason.Offensive:
                                 uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedOffense") + "</Run>");
                                 break;
-                            case EMessageFailedReason.NotOnSystem:
+                            case EMessageFailedReason.NotOnline:
                                 uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedNotOn") + "</Run>");
                                 break;
                             default:
@@ -781,7 +781,7 @@ namespace ChatFlow
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (Client != null &&
-                    Client.User.Status != UserStatus.Offline)
+                    Client.User.Status != UserStatus.Invisible)
                     WriteSomething.Visibility =
                         Visibility.Visible;
 
@@ -794,7 +794,7 @@ namespace ChatFlow
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (Client != null &&
-                    Client.User.Status != UserStatus.Offline)
+                    Client.User.Status != UserStatus.Invisible)
                     WriteSomething.Visibility =
                         Visibility.Visible;
                 _host.ShowMessage(Translate.T("IMWindow", "WallFail"), MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -13,15 +13,15 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using FennoTec.Translation;
-using FennoTecUI;
+using ChatFlow.Translation;
+using ChatFlowUI;
 using FacebookChat;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using MessageBox = System.Windows.MessageBox;
 
-namespace FennoTec
+namespace ChatFlow
 {
-    public partial class ContactList : FennoTecWindow
+    public partial class ContactList : ChatFlowWindow
     {
         private const long CFID = 0L;
 
@@ -81,9 +81,9 @@ namespace FennoTec
         private UserIdle _userIdle;
         private readonly System.Windows.Forms.NotifyIcon _tray;
 
-        private static readonly BitmapImage available8x8 = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/available8x8.png", UriKind.Absolute));
-        private static readonly BitmapImage idle8x8 = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/idle8x8.png", UriKind.Absolute));
-        private static readonly BitmapImage offline8x8 = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/offline8x8.png", UriKind.Absolute));
+        private static readonly BitmapImage available8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/available8x8.png", UriKind.Absolute));
+        private static readonly BitmapImage idle8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/idle8x8.png", UriKind.Absolute));
+        private static readonly BitmapImage offline8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/offline8x8.png", UriKind.Absolute));
 
         private ContactCache _cacheManager;
         public ContactCache CacheManager
@@ -127,7 +127,7 @@ namespace FennoTec
                     }
                 }
 
-                FennoTecUI.Skin.MessageBoxButtons(Translate.T("Generic", "Ok"),
+                ChatFlowUI.Skin.MessageBoxButtons(Translate.T("Generic", "Ok"),
                                               Translate.T("Cancel"),
                                               Translate.T("Yes"),
                                               Translate.T("No"));
@@ -262,7 +262,7 @@ namespace FennoTec
                 _w7ButtonLogOut.Tooltip = Translate.T("Main", "LogOut");
             }
             
-            FennoTecUI.Skin.MessageBoxButtons(Translate.T("Generic", "Ok"), Translate.T("Cancel"), Translate.T("Yes"), Translate.T("No"));
+            ChatFlowUI.Skin.MessageBoxButtons(Translate.T("Generic", "Ok"), Translate.T("Cancel"), Translate.T("Yes"), Translate.T("No"));
         }
 
         private void ContactList_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -359,7 +359,7 @@ namespace FennoTec
                             SetProgressState(TaskbarProgressBarState.NoProgress);
 
                             break;
-                        case UserStatus.Offline:
+                        case UserStatus.Invisible:
                             SetTrayIcon(Properties.Resources.invisible);
                             SetOverlayIcon(Properties.Resources.w7Invisible, "Invisible");
                             SetProgressState(TaskbarProgressBarState.NoProgress);
@@ -371,7 +371,7 @@ namespace FennoTec
                             SetProgressState(TaskbarProgressBarState.NoProgress);
                             break;
 
-                        case UserStatus.NotLoggedIn:
+                        case UserStatus.LoggingIn:
                             SetOverlayIcon(Properties.Resources.w7signedOut, "Logged out");
                             SetTrayIcon(Properties.Resources.signedOut);
                             SetProgressState(TaskbarProgressBarState.Indeterminate);
@@ -457,7 +457,7 @@ namespace FennoTec
             }
             logOutItem.Icon = new System.Windows.Controls.Image()
             {
-                Source = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/Icons/logoutDark16.png")),
+                Source = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/Icons/logoutDark16.png")),
                 Width = 16,
                 Height = 16
             };
@@ -488,13 +488,13 @@ namespace FennoTec
             var settingsItem = new MenuItem();
             settingsItem.Header = Translate.T("Settings", "Settings");
             settingsItem.Click += settingsItem_Click;
-            settingsItem.Icon = new System.Windows.Controls.Image() { Source = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/Icons/settingsDark16.png")) };
+            settingsItem.Icon = new System.Windows.Controls.Image() { Source = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/Icons/settingsDark16.png")) };
             _fennoTecMenu.Items.Add(settingsItem);
 
             var aboutItem = new MenuItem();
             aboutItem.Header = Translate.T("About", "About");
             aboutItem.Click += aboutItem_Click;
-            aboutItem.Icon = new System.Windows.Controls.Image() { Source = new BitmapImage(new Uri("pack://application:,,,/FennoTecUI;component/Images/Icons/fennotec16.png"))};
+            aboutItem.Icon = new System.Windows.Controls.Image() { Source = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/Icons/fennotec16.png"))};
             _fennoTecMenu.Items.Add(aboutItem);
 
             if (statusItems)
@@ -566,7 +566,7 @@ namespace FennoTec
             invisibleItem.IsCheckable = true;
             invisibleItem.Icon = (UserNameButton.ContextMenu.Items[2] as MenuItem).Icon;
             invisibleItem.Click += OfflineMenuItem_Click;
-            if (Client.User.Status == UserStatus.Offline)
+            if (Client.User.Status == UserStatus.Invisible)
             {
                 invisibleItem.IsChecked = true;
             }
@@ -997,10 +997,10 @@ namespace FennoTec
                 case "Status":
                     switch (Client.User.Status)
                     {
-                        case UserStatus.Online: UserStatusIcon.Source = new BitmapImage(FennoTecUI.Skin.available8x8); break;
-                        case UserStatus.Idle: UserStatusIcon.Source = new BitmapImage(FennoTecUI.Skin.idle8x8); break;
-                        case UserStatus.Offline:
-                        default: UserStatusIcon.Source = new BitmapImage(FennoTecUI.Skin.offline8x8); break;
+                        case UserStatus.Online: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.available8x8); break;
+                        case UserStatus.Idle: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.idle8x8); break;
+                        case UserStatus.Invisible:
+                        default: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.offline8x8); break;
                     }
                     UpdateTrayIcon();
                     break;
@@ -1579,7 +1579,7 @@ namespace FennoTec
                         initialContactStatus = ContactStatus.Idle;
                         break;
                     case 2:
-                        initialContactStatus = ContactStatus.Idle;
+                        initialContactStatus = ContactStatus.Offline;
                         break;
                     default:
                         break;
@@ -1671,7 +1671,7 @@ namespace FennoTec
                         _cacheManager = null;
                     }
 
-                    if (Client.User.Status != UserStatus.NotLoggedIn)
+                    if (Client.User.Status != UserStatus.LoggingIn)
                     {
                         PlayStoryboard("contactListSBClose");
                         PlayStoryboard("loggedOutButtonsSB");
@@ -2014,7 +2014,7 @@ namespace FennoTec
                 userData.HasOfflineNotify = false;
                 Settings.Save();
             }
-            SetUserStatus(UserStatus.Offline);
+            SetUserStatus(UserStatus.Invisible);
         }
 
         private void SetUserStatus(UserStatus userStatus)

@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows;
+
+namespace ChatFlow
+{
+    /// <summary>
+    /// The start: one ChatFlow at a time, the contact list, and unhandled exceptions to the error log.
+    /// </summary>
+    public class App : Application
+    {
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr FindWindow(string className, string windowName);
+
+        [DllImport("user32.dll")]
+        private static extern bool PostMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
+
+        [STAThread]
+        public static void Main()
+        {
+            // ChatFlow already runs: show its contact list instead.
+            IntPtr running = FindWindow(null, "ChatFlowHiddenWindow");
+            if (running != IntPtr.Zero)
+            {
+                PostMessage(running, HiddenWindow.FD_MESSAGE, (IntPtr)HiddenWindow.FDMSG_SHOWCONTACTLIST, IntPtr.Zero);
+                return;
+            }
+
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => ErrorLog.Log(e.ExceptionObject as Exception);
+            App app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            app.DispatcherUnhandledException += (sender, e) =>
+            {
+                e.Handled = true;
+                ErrorLog.Log(e.Exception);
+            };
+            app.Startup += (sender, e) =>
+            {
+                Cache.ClearIfDue();
+                RunAtStartUp.Ensure();
+                new ContactList();
+            };
+            app.Run();
+        }
+
+        /// <summary>
+        /// The installed .NET Framework lacks what ChatFlow draws with.
+        /// </summary>
+        public static void ShowFrameWorkError()
+        {
+            MessageBox.Show("ChatFlow needs a newer .NET Framework. Please install the .NET Framework 4.8 from Windows Update and start ChatFlow again.",
+                "ChatFlow", MessageBoxButton.OK, MessageBoxImage.Error);
+            Current.Shutdown();
+        }
+
+        public static void Restart()
+        {
+            // The new ChatFlow must not find this one's hidden window.
+            foreach (HiddenWindow window in Current.Windows.OfType<HiddenWindow>().ToList())
+                window.Close();
+
+            Process.Start(System.Windows.Forms.Application.ExecutablePath);
+            Current.Shutdown();
+        }
+    }
+}
