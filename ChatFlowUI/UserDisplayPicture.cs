@@ -14,7 +14,9 @@ namespace ChatFlowUI
 	public class UserDisplayPicture : Border
 	{
 		private readonly Image _image = new Image { Stretch = Stretch.UniformToFill };
-		private string _imageSource;
+
+		public static readonly DependencyProperty ImageSourceProperty = DependencyProperty.Register("ImageSource", typeof(string), typeof(UserDisplayPicture),
+			new PropertyMetadata(null, (picture, e) => ((UserDisplayPicture)picture).Load((string)e.NewValue)));
 
 		public event MouseButtonEventHandler Click;
 
@@ -27,25 +29,30 @@ namespace ChatFlowUI
 		}
 
 		/// <summary>
-		/// Path of the picture file; null or a missing file shows nothing.
+		/// Path of the picture file; null or a missing file shows nothing. Setting the same path reads the file again.
 		/// </summary>
 		public string ImageSource
 		{
-			get { return _imageSource; }
+			get { return (string)GetValue(ImageSourceProperty); }
 			set
 			{
-				_imageSource = value;
-				_image.Source = null;
-				if (string.IsNullOrEmpty(value) || !File.Exists(value)) { return; }
-
-				BitmapImage bitmap = new BitmapImage();
-				bitmap.BeginInit();
-				bitmap.CacheOption = BitmapCacheOption.OnLoad;
-				bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-				bitmap.UriSource = new Uri(Path.GetFullPath(value));
-				bitmap.EndInit();
-				_image.Source = bitmap;
+				ClearValue(ImageSourceProperty);
+				SetValue(ImageSourceProperty, value);
 			}
+		}
+
+		private void Load(string path)
+		{
+			_image.Source = null;
+			if (string.IsNullOrEmpty(path) || !File.Exists(path)) { return; }
+
+			BitmapImage bitmap = new BitmapImage();
+			bitmap.BeginInit();
+			bitmap.CacheOption = BitmapCacheOption.OnLoad;
+			bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+			bitmap.UriSource = new Uri(Path.GetFullPath(path));
+			bitmap.EndInit();
+			_image.Source = bitmap;
 		}
 
 		public bool IsClickable

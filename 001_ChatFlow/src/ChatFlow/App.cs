@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
+using ChatFlowUI;
 
 namespace ChatFlow
 {
@@ -38,6 +39,8 @@ namespace ChatFlow
             app.Startup += (sender, e) =>
             {
                 Cache.ClearIfDue();
+                Skin.UserImageSize = Settings.Values.DisplayPictureSize;
+                Skin.StarVisibilty = Settings.Values.EnableFavSort && Settings.Values.ContactFavouriteSorting == 1 ? Visibility.Visible : Visibility.Collapsed;
                 RunAtStartUp.Ensure();
                 new ContactList();
             };
