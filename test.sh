@@ -13,4 +13,5 @@ for i in $(seq 50); do
   sleep 0.2
 done
 cert-sync --user stubs/state/ca.crt >/dev/null
-http_proxy=http://127.0.0.1:$port dotnet test ChatFlow.slnx --no-build
+# -m:1: one test assembly at a time, as both use the same cache folder
+http_proxy=http://127.0.0.1:$port dotnet test ChatFlow.slnx --no-build -m:1
