@@ -45,6 +45,7 @@ namespace FacebookChat.Tests
 			Assert.Equal(first.User.SessionKey, again.User.SessionKey);
 
 			again.LogOut();
+			Until(() => !again.Contacts.Reload());
 			ChatClient fresh = LogIn(Bob, "bob-pass", fromStore: true);
 			Assert.NotEqual(first.User.SessionKey, fresh.User.SessionKey);
 			fresh.LogOut();
@@ -68,7 +69,7 @@ namespace FacebookChat.Tests
 				TaskCompletionSource<Contact> change = new TaskCompletionSource<Contact>();
 				ann.Contacts.StatusChange += c => change.TrySetResult(c);
 				bob.LogOut();
-				ann.Contacts.ReloadAsync();
+				Until(() => ann.Contacts.Reload() && bobContact.Status == ContactStatus.Offline);
 
 				Assert.Same(bobContact, Wait(change));
 				Assert.Equal(ContactStatus.Offline, bobContact.Status);

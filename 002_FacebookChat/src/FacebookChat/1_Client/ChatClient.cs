@@ -131,16 +131,22 @@ namespace FacebookChat
 			}
 		}
 
+		/// <summary>
+		/// Ends the session; the server is told on a worker thread.
+		/// </summary>
 		public void LogOut()
 		{
 			_logOutFlag = true;
-			try
-			{
-				HttpWebRequest request = HttpExtensions.CreateRequestWithPost("http://www.facebook.com/logout.php", "confirm=1&post_form_id=" + User.PostFormId, _cookies);
-				HttpExtensions.ResponseString(request, _cookies);
-			}
-			catch { }
 			User.Status = UserStatus.LoggedOut;
+			ThreadPool.QueueUserWorkItem(state =>
+			{
+				try
+				{
+					HttpWebRequest request = HttpExtensions.CreateRequestWithPost("http://www.facebook.com/logout.php", "confirm=1&post_form_id=" + User.PostFormId, _cookies);
+					HttpExtensions.ResponseString(request, _cookies);
+				}
+				catch { }
+			});
 		}
 		#endregion
 
