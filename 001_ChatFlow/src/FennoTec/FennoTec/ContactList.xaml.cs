@@ -1298,6 +1298,7 @@ namespace ChatFlow
                         break;
 
                     case ELogInProgress.FailException:
+                        ErrorLog.Log(errors);
                         LogOut(true);
                         ShowMessage(Translate.T("Main", "LoginFailEx"), MessageBoxButton.OK, MessageBoxImage.Error);
                         break;
