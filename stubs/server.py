@@ -488,7 +488,7 @@ def ensure_certificates():
     if os.path.exists(os.path.join(STATE, "server.crt")):
         return
     run = lambda *args: subprocess.run(["openssl", *args], check=True, capture_output=True)
-    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", ca, "-days", "3650", "-subj", "/CN=ChatFlow stand-in CA")
+    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", ca, "-days", "3650", "-subj", "/CN=ChatFlow stand-in CA " + secrets.token_hex(4))
     ext = os.path.join(STATE, "server.ext")
     with open(ext, "w") as f:
         f.write("subjectAltName=DNS:login.facebook.com\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n")
