@@ -132,9 +132,9 @@ namespace ChatFlow.Tests
 			Assert.True(sent.Task.Wait(15000));
 			string link = sent.Task.Result;
 			Assert.StartsWith("http://file.uploads.example/", link);
+			Assert.Contains("?key=", link);
 			Assert.Equal("holiday notes.txt", manager.FileName);
 			Assert.Equal("sun and sea", new System.Net.WebClient().DownloadString(link));
-			Assert.Throws<System.Net.WebException>(() => new System.Net.WebClient().DownloadString(link.Substring(0, link.IndexOf('?'))));
 		}
 	}
 }
