@@ -61,23 +61,31 @@ namespace FacebookChat
 
 		public static HttpWebResponse Response(HttpWebRequest request, CookieHandler cookies)
 		{
-			HttpWebResponse response;
-			try
-			{
-				response = (HttpWebResponse)request.GetResponse();
-			}
-			catch (WebException ex)
-			{
-				response = ex.Response as HttpWebResponse;
-				if (response == null) { throw; }
-			}
+			HttpWebResponse response = GetResponse(request);
 			cookies.Parse(response);
 			return response;
 		}
 
 		public static string ResponseString(HttpWebRequest request, CookieHandler cookies)
 		{
-			return ResponseString(Response(request, cookies), cookies);
+			return ResponseString(GetResponse(request), cookies);
+		}
+
+		/// <summary>
+		/// The response, also for an HTTP error status.
+		/// </summary>
+		private static HttpWebResponse GetResponse(HttpWebRequest request)
+		{
+			try
+			{
+				return (HttpWebResponse)request.GetResponse();
+			}
+			catch (WebException ex)
+			{
+				HttpWebResponse response = ex.Response as HttpWebResponse;
+				if (response == null) { throw; }
+				return response;
+			}
 		}
 
 		public static string ResponseString(HttpWebResponse response, CookieHandler cookies)
