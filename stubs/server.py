@@ -88,7 +88,7 @@ def multipart(body, content_type):
     boundary = re.search(r"boundary=([^;]+)", content_type).group(1).encode()
     fields = {}
     for part in body.split(b"--" + boundary)[1:-1]:
-        head, _, value = part.strip(b"\r\n").partition(b"\r\n\r\n")
+        head, _, value = part.removeprefix(b"\r\n").removesuffix(b"\r\n").partition(b"\r\n\r\n")
         name = re.search(rb'name="([^"]*)"', head).group(1).decode()
         filename = re.search(rb'filename="([^"]*)"', head)
         fields[name] = (filename.group(1).decode() if filename else None, value)
@@ -324,7 +324,7 @@ class Handler(BaseHTTPRequestHandler):
         back = "http://www.facebook.com" + fields.get("return", (None, b""))[1].decode()
         ok = s and fields.get("post_form_id", (None, b""))[1].decode() == s["pfid"] and fields.get("id", (None, b""))[1].decode() == str(s["uid"])
         picture = fields.get("pic", (None, b""))[1]
-        if not ok or not (picture.startswith(b"\xff\xd8") or picture.startswith(b"\x89PNG")):
+        if not ok or not picture.startswith((b"\xff\xd8", b"\x89PNG", b"GIF87a", b"GIF89a", b"BM")):
             return self.reply(302, "", headers=[("Location", back + "&error=1")])
         user = WORLD.users[s["uid"]]
         user["picture"], user["picture_version"] = picture, user["picture_version"] + 1
@@ -438,7 +438,7 @@ def download_file(self):
     if f["key"] and self.query.get("key") != f["key"]:
         return self.reply(403, "this file is protected")
     self.reply(200, content_type="application/octet-stream", data=f["data"],
-               headers=[("Content-Disposition", 'attachment; filename="%s"' % f["name"])])
+               headers=[("Content-Disposition", "attachment; filename*=UTF-8''" + quote(f["name"]))])
 
 
 def product_version(self):

@@ -121,8 +121,8 @@ namespace ChatFlow.Tests
 		[Fact]
 		public void FileUploadGivesAProtectedLink()
 		{
-			string file = Path.Combine(Path.GetTempPath(), "holiday notes.txt");
-			File.WriteAllText(file, "sun and sea");
+			string file = Path.Combine(Path.GetTempPath(), "holiday notes 日本.txt");
+			File.WriteAllText(file, "sun and sea\r\n");
 			FileSendManager manager = new FileSendManager();
 			TaskCompletionSource<string> sent = new TaskCompletionSource<string>();
 			manager.FileSent += (sender, url) => sent.TrySetResult(url);
@@ -133,8 +133,8 @@ namespace ChatFlow.Tests
 			string link = sent.Task.Result;
 			Assert.StartsWith("http://file.uploads.example/", link);
 			Assert.Contains("?key=", link);
-			Assert.Equal("holiday notes.txt", manager.FileName);
-			Assert.Equal("sun and sea", new System.Net.WebClient().DownloadString(link));
+			Assert.Equal("holiday notes 日本.txt", manager.FileName);
+			Assert.Equal("sun and sea\r\n", new System.Net.WebClient().DownloadString(link));
 		}
 	}
 }

@@ -135,17 +135,24 @@ namespace FacebookChat.Tests
 		[Fact]
 		public void GoingInvisibleAndBackShowsToFriends()
 		{
-			ChatClient ann = LogIn(Ann, "ann-pass");
 			ChatClient bob = LogIn(Bob, "bob-pass");
+			ChatClient ann = LogIn(Ann, "ann-pass", status: ContactStatus.Offline);
 			try
 			{
-				ann.User.Status = UserStatus.Invisible;
+				Assert.Equal(UserStatus.Invisible, ann.User.Status);
 				Until(() => bob.Contacts.Reload() && !bob.Contacts.OnlineList.Any(c => c.ID == AnnID));
 
 				ann.User.Status = UserStatus.Online;
 				Until(() => bob.Contacts.Reload() && bob.Contacts.OnlineList.Any(c => c.ID == AnnID));
+
+				ann.User.Status = UserStatus.Invisible;
+				Until(() => bob.Contacts.Reload() && !bob.Contacts.OnlineList.Any(c => c.ID == AnnID));
+
+				ann.LogOut();
+				ann = LogIn(Ann, "ann-pass");
+				Until(() => bob.Contacts.Reload() && bob.Contacts.OnlineList.Any(c => c.ID == AnnID));
 			}
-			finally { ann.User.Status = UserStatus.Online; ann.LogOut(); bob.LogOut(); }
+			finally { ann.LogOut(); bob.LogOut(); }
 		}
 
 		[Fact]
@@ -242,7 +249,7 @@ namespace FacebookChat.Tests
 			string file = Path.GetTempFileName();
 			try
 			{
-				byte[] picture = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+				byte[] picture = new byte[] { (byte)'G', (byte)'I', (byte)'F', (byte)'8', (byte)'9', (byte)'a', 1, 0, 1, 0, 0xFF, 0x3B };
 				File.WriteAllBytes(file, picture);
 				TaskCompletionSource<bool> changed = new TaskCompletionSource<bool>();
 				ann.User.ChangeProfilePictureSucceeded += () => changed.TrySetResult(true);

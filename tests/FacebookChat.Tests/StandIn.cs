@@ -15,18 +15,18 @@ namespace FacebookChat.Tests
 		public const string Ann = "ann@example.com", Bob = "bob@example.com", Cy = "cy@example.com";
 		public const long AnnID = 100001, BobID = 100002, CyID = 100003;
 
-		public static ChatClient LogIn(string email, string password, bool fromStore = false)
+		public static ChatClient LogIn(string email, string password, bool fromStore = false, ContactStatus status = ContactStatus.Online)
 		{
 			ELogInProgress progress;
-			ChatClient client = TryLogIn(email, password, fromStore, out progress);
+			ChatClient client = TryLogIn(email, password, fromStore, out progress, status);
 			Assert.Equal(ELogInProgress.Done, progress);
 			return client;
 		}
 
-		public static ChatClient TryLogIn(string email, string password, bool fromStore, out ELogInProgress progress)
+		public static ChatClient TryLogIn(string email, string password, bool fromStore, out ELogInProgress progress, ContactStatus status = ContactStatus.Online)
 		{
 			if (!fromStore) { File.Delete(ChatFlowCache.GetPath(email + ".cookies")); }
-			ChatClient client = new ChatClient(email, password, ContactStatus.Online);
+			ChatClient client = new ChatClient(email, password, status);
 			TaskCompletionSource<ELogInProgress> result = new TaskCompletionSource<ELogInProgress>();
 			client.LogInProgress += (p, errors) => { if (p != ELogInProgress.LoggingIn) { result.TrySetResult(p); } };
 			client.Login();

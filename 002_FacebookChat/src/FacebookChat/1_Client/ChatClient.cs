@@ -104,6 +104,7 @@ namespace FacebookChat
 					case ContactStatus.Offline: User.Status = UserStatus.Invisible; break;
 					default: User.Status = UserStatus.Online; break;
 				}
+				OpenChat(User.Status != UserStatus.Invisible);
 				OnLogInProgress(ELogInProgress.Done, null);
 			}
 			catch (Exception ex)
@@ -155,16 +156,18 @@ namespace FacebookChat
 		/// </summary>
 		public void OpenChatAsync(bool visible)
 		{
-			ThreadPool.QueueUserWorkItem(state =>
+			ThreadPool.QueueUserWorkItem(state => OpenChat(visible));
+		}
+
+		private void OpenChat(bool visible)
+		{
+			try
 			{
-				try
-				{
-					string postData = string.Format("visibility={0}&post_form_id={1}&__a=1", visible.ToString().ToLower(), User.PostFormId);
-					HttpWebRequest request = HttpExtensions.CreateRequestWithPost("http://www.facebook.com/ajax/chat/settings.php", postData, _cookies);
-					HttpExtensions.ResponseString(request, _cookies);
-				}
-				catch { }
-			});
+				string postData = string.Format("visibility={0}&post_form_id={1}&__a=1", visible.ToString().ToLower(), User.PostFormId);
+				HttpWebRequest request = HttpExtensions.CreateRequestWithPost("http://www.facebook.com/ajax/chat/settings.php", postData, _cookies);
+				HttpExtensions.ResponseString(request, _cookies);
+			}
+			catch { }
 		}
 
 		/// <summary>
