@@ -16,7 +16,8 @@ namespace ChatFlowUI
 		{
 			TextBlock star = new TextBlock { Foreground = Brushes.Goldenrod, Cursor = System.Windows.Input.Cursors.Hand };
 			star.SetBinding(TextBlock.TextProperty, new Binding("Starred") { Converter = new StarConverter() });
-			Content = star;
+			// ContactList_PreviewMouseDown finds the StarButton 4 visual levels above the clicked star: Border, Border, ContentPresenter.
+			Content = new Border { Child = new Border { Child = star } };
 			SetBinding(VisibilityProperty, new Binding { Path = new PropertyPath("(0)", typeof(Skin).GetProperty("StarVisibilty")) });
 		}
 

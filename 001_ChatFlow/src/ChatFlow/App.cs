@@ -48,23 +48,32 @@ namespace ChatFlow
         }
 
         /// <summary>
-        /// The installed .NET Framework lacks what ChatFlow draws with.
+        /// The installed .NET Framework lacks what ChatFlow draws with. Called from any thread: the work is done on the UI thread.
         /// </summary>
         public static void ShowFrameWorkError()
         {
-            MessageBox.Show("ChatFlow needs a newer .NET Framework. Please install the .NET Framework 4.8 from Windows Update and start ChatFlow again.",
-                "ChatFlow", MessageBoxButton.OK, MessageBoxImage.Error);
-            Current.Shutdown();
+            Current.Dispatcher.Invoke(() =>
+            {
+                MessageBox.Show("ChatFlow needs a newer .NET Framework. Please install the .NET Framework 4.8 from Windows Update and start ChatFlow again.",
+                    "ChatFlow", MessageBoxButton.OK, MessageBoxImage.Error);
+                Current.Shutdown();
+            });
         }
 
+        /// <summary>
+        /// Called from any thread: the work is done on the UI thread.
+        /// </summary>
         public static void Restart()
         {
-            // The new ChatFlow must not find this one's hidden window.
-            foreach (HiddenWindow window in Current.Windows.OfType<HiddenWindow>().ToList())
-                window.Close();
+            Current.Dispatcher.Invoke(() =>
+            {
+                // The new ChatFlow must not find this one's hidden window.
+                foreach (HiddenWindow window in Current.Windows.OfType<HiddenWindow>().ToList())
+                    window.Close();
 
-            Process.Start(System.Windows.Forms.Application.ExecutablePath);
-            Current.Shutdown();
+                Process.Start(System.Windows.Forms.Application.ExecutablePath);
+                Current.Shutdown();
+            });
         }
     }
 }

@@ -25,6 +25,7 @@ namespace ChatFlow
             {
                 _window = new DownloadUpdate();
                 _window._url = url;
+                _window.Closed += (sender, e) => _window = null;
             }
             if (_window.WindowState == WindowState.Minimized)
                 _window.WindowState = WindowState.Normal;

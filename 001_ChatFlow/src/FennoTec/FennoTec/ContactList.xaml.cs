@@ -2088,7 +2088,7 @@ namespace ChatFlow
 
         private void suggestToFriends_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if ((e.OriginalSource is Border) || (e.OriginalSource is TextBlock))
+            if ((e.Source is Border) || (e.Source is TextBlock))
             {
                 _client.User.PublishActionAsync(Translate.T("Main", "InstallCF"), Translate.T("Main", "DownloadCF"), "http://product.example/download");
                 suggestToFriends.Visibility = Visibility.Collapsed;
