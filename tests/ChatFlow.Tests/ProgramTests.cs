@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
@@ -33,6 +36,20 @@ namespace ChatFlow.Tests
 			Assert.All(calls, call => Assert.Contains(english.Strings, entry => call.Groups[2].Success
 				? entry[0] == call.Groups[1].Value && entry[1] == call.Groups[2].Value
 				: entry[1] == call.Groups[1].Value));
+		}
+
+		[Fact]
+		public void EveryEmoticonIsBuiltIntoTheProgram()
+		{
+			List<string> resources = new List<string>();
+			using (ResourceReader reader = new ResourceReader(typeof(Settings).Assembly.GetManifestResourceStream("ChatFlow.g.resources")))
+			{
+				foreach (DictionaryEntry entry in reader) { resources.Add((string)entry.Key); }
+			}
+			var names = Regex.Matches(File.ReadAllText(Path.Combine(Source, "ChatFlow", "MessageFormatting.cs")), "\"(\\w+\\.(?:png|gif))\"").Cast<Match>().ToList();
+
+			Assert.NotEmpty(names);
+			Assert.All(names, name => Assert.Contains("emoticons/" + name.Groups[1].Value.ToLowerInvariant(), resources));
 		}
 
 		[Fact]
