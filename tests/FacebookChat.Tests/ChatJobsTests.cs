@@ -115,6 +115,34 @@ namespace FacebookChat.Tests
 		}
 
 		[Fact]
+		public void ClearedConversationHoldsOnlyTheNextMessage()
+		{
+			ChatClient ann = LogIn(Ann, "ann-pass");
+			ChatClient bob = LogIn(Bob, "bob-pass");
+			try
+			{
+				Contact bobContact = ann.Contacts.Find(BobID);
+				TaskCompletionSource<string> received = null;
+				bob.Messages.MessageReceived += (message, e) => received.TrySetResult(message.Text);
+				List<HistoryMessage> history = null;
+				ann.Messages.MessageHistoryReceived += (contact, messages, e) => history = messages;
+				for (int i = 0; i <= 3; i++)
+				{
+					received = new TaskCompletionSource<string>();
+					new SendMessage(BobID, AnnID, "message " + i).Send(ann);
+					Assert.Equal("message " + i, Wait(received));
+					if (i == 3) { break; }
+
+					ann.Messages.ClearConversationAsync(bobContact);
+					Until(() => { history = new List<HistoryMessage>(); ann.Messages.GetMessageHistory(bobContact); return history.Count == 0; });
+				}
+				ann.Messages.GetMessageHistory(bobContact);
+				Assert.Equal(new[] { "message 3" }, history.Select(m => m.Text));
+			}
+			finally { ann.LogOut(); bob.LogOut(); }
+		}
+
+		[Fact]
 		public void MessageToOfflineFriendFails()
 		{
 			ChatClient ann = LogIn(Ann, "ann-pass");
@@ -249,14 +277,18 @@ namespace FacebookChat.Tests
 			string file = Path.GetTempFileName();
 			try
 			{
-				byte[] picture = new byte[] { (byte)'G', (byte)'I', (byte)'F', (byte)'8', (byte)'9', (byte)'a', 1, 0, 1, 0, 0xFF, 0x3B };
-				File.WriteAllBytes(file, picture);
-				TaskCompletionSource<bool> changed = new TaskCompletionSource<bool>();
+				TaskCompletionSource<bool> changed = null;
 				ann.User.ChangeProfilePictureSucceeded += () => changed.TrySetResult(true);
-				ann.User.ChangeProfilePictureAsync(file);
+				for (byte width = 1; width <= 3; width++)
+				{
+					byte[] picture = new byte[] { (byte)'G', (byte)'I', (byte)'F', (byte)'8', (byte)'9', (byte)'a', width, 0, 1, 0, 0xFF, 0x3B };
+					File.WriteAllBytes(file, picture);
+					changed = new TaskCompletionSource<bool>();
+					ann.User.ChangeProfilePictureAsync(file);
 
-				Assert.True(Wait(changed));
-				Assert.Equal(picture, File.ReadAllBytes(ann.User.PicSquare));
+					Assert.True(Wait(changed));
+					Assert.Equal(picture, File.ReadAllBytes(ann.User.PicSquare));
+				}
 			}
 			finally { ann.LogOut(); File.Delete(file); }
 		}

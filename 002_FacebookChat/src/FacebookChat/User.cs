@@ -136,7 +136,9 @@ namespace FacebookChat
 					new PostData("return", "/ajax/profile/picture/upload_iframe.php?pic_type=1&id=" + ID.ToString()),
 					new PostData("pic", new FileInfo(filePath)) }), Client._cookies);
 				HttpWebResponse response = HttpExtensions.Response(request, _client.Cookies);
-				if (response.Headers["Location"].Contains("success=1"))
+				string location = response.Headers["Location"];
+				response.Close();
+				if (location.Contains("success=1"))
 				{
 					_client.User.UpdateInformation();
 					if (ChangeProfilePictureSucceeded != null)

@@ -481,7 +481,7 @@ namespace FacebookChat {
             try {
                 string postVariables = string.Format("clear_history_id={0}&post_form_id={1}&post_form_id_source=AsyncRequest", Contact.ID, _client.User.PostFormId);
                 HttpWebRequest request = HttpExtensions.CreateRequestWithPost("http://www.facebook.com/ajax/chat/settings.php", postVariables, _client._cookies);
-                request.GetResponse();
+                request.GetResponse().Close();
             } catch {
             }
         }
