@@ -256,6 +256,15 @@ namespace FacebookChat.Tests
 				ann.User.PublishMessage(status);
 				Assert.True(Wait(published));
 
+				// An ended session refuses the post, and no success is shown.
+				bool shown = false;
+				ann.User.PublishSucceeded += () => shown = true;
+				string sessionKey = ann.User.SessionKey;
+				ann.User.SessionKey = "ended";
+				ann.User.PublishMessage("Not posted");
+				ann.User.SessionKey = sessionKey;
+				Assert.False(shown);
+
 				Contact annOfBob = bob.Contacts.Find(AnnID);
 				annOfBob.UpdateInformation();
 				Assert.Equal(status, annOfBob.StatusMessage);

@@ -28,6 +28,7 @@ namespace FacebookChat.Tests
 					context.Response.Headers.Add("Set-Cookie", "c_user=100001; expires=Thu, 01-Jan-2037 00:00:01 GMT; path=/; domain=.facebook.com");
 					context.Response.Headers.Add("Set-Cookie", "datr=deleted; expires=Thu, 01-Jan-1970 00:00:01 GMT; path=/");
 					context.Response.Headers.Add("Set-Cookie", "lu=Tg7; path=/");
+					context.Response.Headers.Add("Set-Cookie", "sb=YWJjZA==; path=/");
 					context.Response.Close();
 				});
 				HttpWebRequest request = HttpExtensions.CreateRequest("http://127.0.0.1:" + port + "/", cookies);
@@ -38,6 +39,7 @@ namespace FacebookChat.Tests
 
 			Assert.Equal(100001, cookies.GetLong("c_user"));
 			Assert.Equal("Tg7", cookies["lu"]);
+			Assert.Equal("YWJjZA==", cookies["sb"]);
 			Assert.Equal(string.Empty, cookies["datr"]);
 		}
 

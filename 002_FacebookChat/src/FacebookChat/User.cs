@@ -81,11 +81,9 @@ namespace FacebookChat
 					new PostData("v", "1.0") });
 
 				HttpWebRequest request = HttpExtensions.CreateRequestWithPost(ChatClient.APIURL, postData, Client._cookies);
-				HttpExtensions.ResponseString(request, Client._cookies);
+				if (!HttpExtensions.ResponseString(request, Client._cookies).Contains("error_response")) { OnPublishSucceeded(); }
 			}
 			catch { }
-
-			OnPublishSucceeded();
 		}
 		public void PublishActionAsync(string message, string action, string action_url)
 		{

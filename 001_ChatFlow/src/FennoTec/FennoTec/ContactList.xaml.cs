@@ -1122,7 +1122,7 @@ namespace ChatFlow
                     }
 
                     OnlineContacts.Add(contact);
-                    if (!string.IsNullOrEmpty(contact.Name) && contact.Name.Contains(ContactSearch.Text) && !_searchContactsCollection.Contains(contact))
+                    if (!string.IsNullOrEmpty(contact.Name) && contact.Name.ToLower().Contains(ContactSearch.Text.ToLower()) && !_searchContactsCollection.Contains(contact))
                     {
                         _searchContactsCollection.Add(contact);
                     }
@@ -1142,7 +1142,7 @@ namespace ChatFlow
                 foreach (var contact in removeOnline)
                 {
                     OnlineContacts.Remove(contact);
-                    if (contact.Name.Contains(ContactSearch.Text) && _searchContactsCollection.Contains(contact))
+                    if (!string.IsNullOrEmpty(contact.Name) && contact.Name.ToLower().Contains(ContactSearch.Text.ToLower()) && _searchContactsCollection.Contains(contact))
                     {
                         _searchContactsCollection.Remove(contact);
                     }
@@ -1866,7 +1866,7 @@ namespace ChatFlow
             _searchContactsCollection.Clear();
             foreach (var contact in OnlineContacts)
             {
-                if (contact.Name.ToLower().Contains(ContactSearch.Text.ToLower()))
+                if (!string.IsNullOrEmpty(contact.Name) && contact.Name.ToLower().Contains(ContactSearch.Text.ToLower()))
                 {
                     _searchContactsCollection.Add(contact);
                 }

@@ -130,7 +130,7 @@ namespace FacebookChat {
                             string[] subSplit = cookie.Split(' ');
 
                             string key = subSplit[0].Split('=')[0];
-                            string value = subSplit[0].Split('=')[1];
+                            string value = subSplit[0].Substring(key.Length + 1);
 
                             if(value.Substring(value.Length - 1) == ";")
                                 value = value.Substring(0, value.Length - 1);
