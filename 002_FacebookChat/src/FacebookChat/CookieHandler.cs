@@ -41,11 +41,11 @@ namespace FacebookChat {
                         foreach(string s in storage.cookies) {
                             string decrypted = Encrypt.DecryptString(s, user.PostFormId);
 
-                            int test = decrypted.IndexOf(';');
+                            int separator = decrypted.IndexOf(';');
 
-                            if(test != -1) {
-                                string key = decrypted.Substring(0, test);
-                                string value = decrypted.Substring(test + 1);
+                            if(separator != -1) {
+                                string key = decrypted.Substring(0, separator);
+                                string value = decrypted.Substring(separator + 1);
 
                                 if(!_cookies.ContainsKey(key)) {
                                     _cookies.Add(key, value);
@@ -114,15 +114,15 @@ namespace FacebookChat {
                         List<string> asCookies = new List<string>();
                         string overOne = null;
 
-                        foreach(string test in split) {
+                        foreach(string part in split) {
                             // expires= contains a ,
-                            if(test.Contains("; expires")) {
-                                overOne = test;
+                            if(part.Contains("; expires")) {
+                                overOne = part;
                             } else if(overOne != null) {
-                                asCookies.Add(overOne + test);
+                                asCookies.Add(overOne + part);
                                 overOne = null;
                             } else {
-                                asCookies.Add(test);
+                                asCookies.Add(part);
                             }
                         }
 

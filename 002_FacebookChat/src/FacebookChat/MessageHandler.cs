@@ -12,7 +12,7 @@ using FacebookChat.Unix;
 namespace FacebookChat {
     public class MessageHandler {
         private static readonly Random Random = new Random();
-        private static readonly string Anything = Random.Next(1111111, 9999999).ToString();
+        private static readonly string RandomSubdomain = Random.Next(1111111, 9999999).ToString();
         private Thread _messageThread;
         private readonly ChatClient _client;
 
@@ -166,7 +166,7 @@ namespace FacebookChat {
                 int random = Random.Next(1111111, 9999999);
                 string randomString = random.ToString();
 
-                string uri = string.Format("http://{0}.{1}.facebook.com/x/{2}/{3}/p_{4}={5}", MessageHandler.Anything, _client.User.Channel, randomString, idleness.ToString().ToLower(), _client.User.ID, _client.User.Sequence);
+                string uri = string.Format("http://{0}.{1}.facebook.com/x/{2}/{3}/p_{4}={5}", RandomSubdomain, _client.User.Channel, randomString, idleness.ToString().ToLower(), _client.User.ID, _client.User.Sequence);
                 HttpWebRequest request = HttpExtensions.CreateRequest(uri, _client._cookies, 120000); // 2 mins
                 JsonParser response = HttpExtensions.ResponseJson(request, _client._cookies);
 
@@ -486,7 +486,7 @@ namespace FacebookChat {
             }
         }
 
-        private void ParseHistory(JsonParser j, Contact fContact) {
+        private void ParseHistory(JsonParser j, Contact contact) {
             if(j == null)
                 return;
 
@@ -546,7 +546,7 @@ namespace FacebookChat {
             }
 
             if(messages.Count > 0)
-                OnMessageHistoryReceived(fContact, messages);
+                OnMessageHistoryReceived(contact, messages);
 
         }
 

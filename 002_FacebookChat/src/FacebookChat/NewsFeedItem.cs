@@ -90,8 +90,8 @@ namespace FacebookChat
 				XDocument doc = XDocument.Parse(xml);
 				XNamespace ns = doc.Root.GetDefaultNamespace();
 
-				List<NewsFeedItem> list = DeserializePostItems(ns, ((((XElement)doc.FirstNode)).Element(ns + "posts")));
-				List<NewsFeedProfile> profiles = DeserializeProfileList(ns, ((((XElement)doc.FirstNode)).Element(ns + "profiles")));
+				List<NewsFeedItem> list = DeserializePostItems(ns, ((XElement)doc.FirstNode).Element(ns + "posts"));
+				List<NewsFeedProfile> profiles = DeserializeProfileList(ns, ((XElement)doc.FirstNode).Element(ns + "profiles"));
 
 				FillPostsWithProfile(list, profiles);
 
@@ -199,7 +199,7 @@ namespace FacebookChat
 			return post;
 		}
 
-		private static NewsFeedProfile _DeserializeProfile(XNamespace ns, XElement elt)
+		private static NewsFeedProfile DeserializeProfile(XNamespace ns, XElement elt)
 		{
 			return new NewsFeedProfile
 			{
@@ -213,16 +213,13 @@ namespace FacebookChat
 
 		private static List<NewsFeedProfile> DeserializeProfileList(XNamespace ns, XElement elt)
 		{
-			IEnumerable<NewsFeedProfile> result;
 			if (ns == null || elt == null)
 				return new List<NewsFeedProfile>();
 
 			try
 			{
-				result = elt.Elements(ns + "profile")
-					.Select(elt2 => _DeserializeProfile(ns, elt2));
-
-				return new List<NewsFeedProfile>(result);
+				return new List<NewsFeedProfile>(elt.Elements(ns + "profile")
+					.Select(profile => DeserializeProfile(ns, profile)));
 			}
 			catch
 			{

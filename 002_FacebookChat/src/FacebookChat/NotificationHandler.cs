@@ -46,8 +46,8 @@ namespace FacebookChat
 					new PostData("v", "1.0") });
 
 				HttpWebRequest request = HttpExtensions.CreateRequestWithPost(ChatClient.APIURL, postData, _client._cookies);
-				string responseSringVal = HttpExtensions.ResponseString(request, _client._cookies);
-				List<NotificationItem> notifications = NotificationItem.Parse(responseSringVal);
+				string responseString = HttpExtensions.ResponseString(request, _client._cookies);
+				List<NotificationItem> notifications = NotificationItem.Parse(responseString);
 
 				if (NotificationsUpdated != null)
 				{

@@ -23,9 +23,9 @@ namespace FacebookChat {
             return val;
         }
 
-        public static string SafeGetElementValue(XElement elt, bool htmlDeocde, params XName[] names) {
+        public static string SafeGetElementValue(XElement elt, bool htmlDecode, params XName[] names) {
             string val = SafeGetElementValue(elt, names);
-            if(htmlDeocde) val = HttpExtensions.CleanHtml(val);
+            if(htmlDecode) val = HttpExtensions.CleanHtml(val);
             return val;
         }
 

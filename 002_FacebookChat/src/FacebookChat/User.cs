@@ -70,13 +70,12 @@ namespace FacebookChat
 		{
 			try
 			{
-				string toPublish = message;
-				if (string.IsNullOrEmpty(toPublish)) { return; }
+				if (string.IsNullOrEmpty(message)) { return; }
 
 				string postData = HttpExtensions.GenerateAPIPostData(Client.User.Secret, new PostData[] {
 					new PostData("api_key", ChatClient.APIKey),
 					new PostData("session_key", Client.User.SessionKey),
-					new PostData("message", toPublish), new PostData("method", "stream.publish"),
+					new PostData("message", message), new PostData("method", "stream.publish"),
 					new PostData("ss", "1"),
 					new PostData("v", "1.0") });
 

@@ -302,9 +302,9 @@ namespace FacebookChat.Json
                             break;
                         case 'u':
                             i++;
-                            string sb = _code[i] + _code[i + 1].ToString() + _code[i + 2] + _code[i + 3];
+                            string hex = _code[i] + _code[i + 1].ToString() + _code[i + 2] + _code[i + 3];
                             i += 3;
-                            char c = Convert.ToChar(int.Parse(sb, System.Globalization.NumberStyles.HexNumber));
+                            char c = Convert.ToChar(int.Parse(hex, System.Globalization.NumberStyles.HexNumber));
                             retstring.Append(c);
                             break;
                     }
