@@ -85,10 +85,7 @@ namespace ChatFlow
 
             foreach (var screen in screens)
             {
-                int X = (int)x;
-                int Y = (int)y;
-                var point = new System.Drawing.Point(X, Y);
-                if (screen.WorkingArea.Contains(point))
+                if (screen.WorkingArea.Contains(new System.Drawing.Point((int)x, (int)y)))
                     return true;
             }
             return false;

@@ -44,7 +44,7 @@ namespace ChatFlow {
 
         // Private Methods (2) 
 
-        private void Button_Click(object sender, RoutedEventArgs e) {
+        private void CloseButton_Click(object sender, RoutedEventArgs e) {
             Close();
         }
 

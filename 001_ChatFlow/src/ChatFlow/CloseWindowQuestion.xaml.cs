@@ -51,7 +51,7 @@ namespace ChatFlow {
 
         // Private Methods (3) 
 
-        private void Button_Click_2(object sender, System.Windows.RoutedEventArgs e) {
+        private void OkButton_Click(object sender, System.Windows.RoutedEventArgs e) {
             switch (CloseAction.SelectedIndex) {
                 case 0:
                     if (Remember.IsChecked != null && (bool)Remember.IsChecked) {
@@ -84,7 +84,7 @@ namespace ChatFlow {
 
         }
 
-        private void Button_Click(object sender, System.Windows.RoutedEventArgs e) {
+        private void CancelButton_Click(object sender, System.Windows.RoutedEventArgs e) {
             Close();
         }
         #endregion Methods

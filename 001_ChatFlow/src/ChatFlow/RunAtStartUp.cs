@@ -10,17 +10,17 @@ namespace ChatFlow {
         /// </summary>
         public static bool Enabled {
             get {
-                bool temp = false;
+                bool enabled = false;
                 try {
                     var rk =
                         Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
                     if (rk.GetValue("ChatFlow") is string) {
-                        temp = true;
+                        enabled = true;
                     }
                     rk.Close();
                 } catch {
                 }
-                return temp;
+                return enabled;
             }
             set {
                 RegistryKey rk = null;

@@ -39,14 +39,14 @@ namespace ChatFlow
             foreach (FileInfo file in languages)
             {
                 string lang = TranslationManager.GetName(file.FullName);
-                ComboBoxItem index = new ComboBoxItem();
-                index.Content = lang;
-                index.Tag = file.Name;
-                cbLanguage.Items.Add(index);
+                ComboBoxItem item = new ComboBoxItem();
+                item.Content = lang;
+                item.Tag = file.Name;
+                cbLanguage.Items.Add(item);
 
                 if (file.Name == Settings.Values.Language + ".xml")
                 {
-                    cbLanguage.SelectedItem = index;
+                    cbLanguage.SelectedItem = item;
                 }
             }
 
@@ -240,7 +240,7 @@ namespace ChatFlow
             UpdateCacheSizeLabel();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void OkButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -253,7 +253,7 @@ namespace ChatFlow
             }
         }
 
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -266,7 +266,7 @@ namespace ChatFlow
             }
         }
 
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
@@ -317,12 +317,12 @@ namespace ChatFlow
             Close();
         }
 
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void OpenCacheFolder_Click(object sender, RoutedEventArgs e)
         {
             Process.Start("explorer.exe", Cache.Path);
         }
 
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void ClearCache_Click(object sender, RoutedEventArgs e)
         {
             int cleared = 0;
             string[] files = Directory.GetFiles(Cache.Path, "*.jpg");
@@ -342,7 +342,7 @@ namespace ChatFlow
             UpdateCacheSizeLabel();
         }
 
-        void XSettingsWindow_Closed(object sender, EventArgs e)
+        void SettingsWindow_Closed(object sender, EventArgs e)
         {
             Skin.UserImageSize = Settings.Values.DisplayPictureSize;
         }
@@ -380,7 +380,7 @@ namespace ChatFlow
                 }
             }
 
-            CacheSizeLabel.Content = Math.Round((float)((float)total / (float)1024) / (float)1024, 2).ToString() + "MB";
+            CacheSizeLabel.Content = Math.Round(total / 1024f / 1024f, 2).ToString() + "MB";
         }
 
         private void ButtonBase_Click(object sender, RoutedEventArgs e)

@@ -45,8 +45,6 @@ namespace ChatFlow
         /// </summary>
         private IntPtr WindowProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            IntPtr returnVal = IntPtr.Zero;
-            
             if(msg == FD_MESSAGE) // Command message from another process
             {
 				try
@@ -71,7 +69,7 @@ namespace ChatFlow
 				catch{}
             }
 
-            return returnVal;
+            return IntPtr.Zero;
         }
     }
 }

@@ -32,8 +32,8 @@ namespace ChatFlow
             bottomLeft.PreviewMouseDown += new MouseButtonEventHandler(bottomLeft_PreviewMouseDown);
             bottomLeft.PreviewMouseMove += new MouseEventHandler(bottomLeft_PreviewMouseMove);
             bottomLeft.PreviewMouseUp += new MouseButtonEventHandler(elMouseUp);
-            this.MouseLeave += new MouseEventHandler(Window1_MouseLeave);
-            this.Loaded += new RoutedEventHandler(Window1_Loaded);
+            this.MouseLeave += new MouseEventHandler(CropWindow_MouseLeave);
+            this.Loaded += new RoutedEventHandler(CropWindow_Loaded);
 
             var bi = new BitmapImage();
             bi.BeginInit();
@@ -43,7 +43,7 @@ namespace ChatFlow
             CropImage.Source = bi;
         }
 
-        void Window1_Loaded(object sender, RoutedEventArgs e)
+        void CropWindow_Loaded(object sender, RoutedEventArgs e)
         {
             Canvas.SetLeft(topleft, 0);
             Canvas.SetTop(topleft, 0);
@@ -64,7 +64,7 @@ namespace ChatFlow
             try
             {
                 TopRow.Height = new GridLength(GetTop(topRight));
-                RightColum.Width = new GridLength(canv.ActualWidth - GetLeft(topRight) - topRight.Width);
+                RightColumn.Width = new GridLength(canv.ActualWidth - GetLeft(topRight) - topRight.Width);
                 LeftColumn.Width = new GridLength(GetLeft(topleft));
                 BottomRow.Height = new GridLength(canv.ActualHeight - GetTop(bottomRight) - bottomRight.Height);
             }
@@ -73,7 +73,7 @@ namespace ChatFlow
             }
         }
 
-        void Window1_MouseLeave(object sender, MouseEventArgs e)
+        void CropWindow_MouseLeave(object sender, MouseEventArgs e)
         {
             elMouseUp(sender, null);
         }

@@ -15,8 +15,8 @@ namespace ChatFlow
         public DownloadUpdate()
         {
             InitializeComponent();
-            button1.Focus();
-            CheckBox1.IsChecked = Settings.Values.CheckForUpdates;
+            DownloadButton.Focus();
+            CheckForUpdates.IsChecked = Settings.Values.CheckForUpdates;
         }
 
         public static void Show(string url)
@@ -34,20 +34,20 @@ namespace ChatFlow
             _window.Focus();
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void DownloadButton_Click(object sender, RoutedEventArgs e)
         {
             Process.Start(_url);
             Close();
         }
 
-        private void button2_Click(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }
 
-        private void CheckBox1_Click(object sender, RoutedEventArgs e)
+        private void CheckForUpdates_Click(object sender, RoutedEventArgs e)
         {
-            Settings.Values.CheckForUpdates = CheckBox1.IsChecked.Value;
+            Settings.Values.CheckForUpdates = CheckForUpdates.IsChecked.Value;
             Settings.Save();
         }
     }

@@ -15,20 +15,20 @@ namespace ChatFlow
 
         public static void Log(ErrorMessages errors)
         {
-            string errorlLog = string.Empty;
+            string errorLog = string.Empty;
             try
             {
-                errorlLog += "----Error---Recorded at:" + System.DateTime.Now.ToShortTimeString() + "\r\n";
-                errorlLog += string.Format("Error message: \"{0}\" \r\n", errors.ErrorMessage);
-                errorlLog += string.Format("Error message extended: ----\r\n{0}\r\n----\r\n", errors.ErrorMessage);
+                errorLog += "----Error---Recorded at:" + System.DateTime.Now.ToShortTimeString() + "\r\n";
+                errorLog += string.Format("Error message: \"{0}\" \r\n", errors.ErrorMessage);
+                errorLog += string.Format("Error message extended: ----\r\n{0}\r\n----\r\n", errors.ErrorMessage);
 
                 if (errors.Exception != null)
                 {
-                    errorlLog += string.Format("\r\nException: \"{0}\"\r\n", errors.Exception.Message);
-                    errorlLog += string.Format("Exception stack trace: ----\r\n{0}\r\n----\r\n", errors.Exception.StackTrace);
+                    errorLog += string.Format("\r\nException: \"{0}\"\r\n", errors.Exception.Message);
+                    errorLog += string.Format("Exception stack trace: ----\r\n{0}\r\n----\r\n", errors.Exception.StackTrace);
                 }
 
-                SubmitError(errorlLog);
+                SubmitError(errorLog);
             }
             catch
             { }
@@ -56,43 +56,43 @@ namespace ChatFlow
                 return;
             }
 
-            string errorlLog = string.Empty;
+            string errorLog = string.Empty;
 
             UpdateData build = new UpdateData();
-            errorlLog += string.Format("ChatFlow encountered an exception. Build date: {0}, Build version: {1}\r\n", build.BuildDate, build.Version);
-            errorlLog += string.Format("PC information: OS: {0}\r\n Processor count: {1} Current Directory: {2}\r\n\r\n",
+            errorLog += string.Format("ChatFlow encountered an exception. Build date: {0}, Build version: {1}\r\n", build.BuildDate, build.Version);
+            errorLog += string.Format("PC information: OS: {0}\r\n Processor count: {1} Current Directory: {2}\r\n\r\n",
                 Environment.OSVersion.VersionString,
                 Environment.ProcessorCount,
                 Environment.CurrentDirectory);
 
-            errorlLog += string.Format("Exception:\"{0}\"\r\n", error.Message);
-            errorlLog += string.Format("TargetSite: {0}\r\n", error.TargetSite);
-            errorlLog += string.Format("Source: {0}\r\n", error.Source);
-            errorlLog += string.Format("Exception stack trace:\r\n----\r\n{0}\r\n----\r\n", error.StackTrace);
+            errorLog += string.Format("Exception:\"{0}\"\r\n", error.Message);
+            errorLog += string.Format("TargetSite: {0}\r\n", error.TargetSite);
+            errorLog += string.Format("Source: {0}\r\n", error.Source);
+            errorLog += string.Format("Exception stack trace:\r\n----\r\n{0}\r\n----\r\n", error.StackTrace);
             Exception e = error.GetBaseException();
-            errorlLog += string.Format("Base exception: {0}\r\n", e.Message);
-            errorlLog += string.Format("TargetSite: {0}\r\n", e.TargetSite);
-            errorlLog += string.Format("Source: {0}\r\n", error.Source);
-            errorlLog += string.Format("Inner exception stack trace:\r\n{0}\r\n----\r\n", e.StackTrace);
+            errorLog += string.Format("Base exception: {0}\r\n", e.Message);
+            errorLog += string.Format("TargetSite: {0}\r\n", e.TargetSite);
+            errorLog += string.Format("Source: {0}\r\n", error.Source);
+            errorLog += string.Format("Inner exception stack trace:\r\n{0}\r\n----\r\n", e.StackTrace);
 
             Exception innerException = error.InnerException;
             while (innerException != null)
             {
-                errorlLog += string.Format("Inner exception: {0}\r\n", innerException.Message);
-                errorlLog += string.Format("TargetSite: {0}\r\n", innerException.TargetSite);
-                errorlLog += string.Format("Source: {0}\r\n", innerException.Source);
-                errorlLog += string.Format("Inner exception stack trace:\r\n{0}\r\n----\r\n", innerException.StackTrace);
+                errorLog += string.Format("Inner exception: {0}\r\n", innerException.Message);
+                errorLog += string.Format("TargetSite: {0}\r\n", innerException.TargetSite);
+                errorLog += string.Format("Source: {0}\r\n", innerException.Source);
+                errorLog += string.Format("Inner exception stack trace:\r\n{0}\r\n----\r\n", innerException.StackTrace);
 
                 innerException = innerException.InnerException;
             }
 
             if (MessageBox.Show("Whoops! ChatFlow seems to have encountered an unexpected error and will have to restart.\r\n\r\nSend the error report will be sent to ChatFlow develoeprs?", "ChatFlow", MessageBoxButton.OKCancel, MessageBoxImage.Error) == MessageBoxResult.OK)
             {
-                Submit(errorlLog);
+                Submit(errorLog);
             }
             else
             {
-                MessageBox.Show("Here's the error report anyway:\r\n" + errorlLog);
+                MessageBox.Show("Here's the error report anyway:\r\n" + errorLog);
             }
 
             App.Restart();
@@ -118,23 +118,23 @@ namespace ChatFlow
                     return;
                 }
 
-                HttpWebRequest _request = (HttpWebRequest)WebRequest.Create("http://reports.example/errorreport/");
-                _request.AllowWriteStreamBuffering = false;
-                _request.AllowAutoRedirect = false;
-                _request.Method = "POST";
-                _request.ContentType = "application/x-www-form-urlencoded";
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("http://reports.example/errorreport/");
+                request.AllowWriteStreamBuffering = false;
+                request.AllowAutoRedirect = false;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
 
                 errorData = "&version=3&data=" + HttpUtility.UrlEncode(errorData);
                 ASCIIEncoding ascii = new ASCIIEncoding();
                 byte[] postBytes = ascii.GetBytes(errorData);
-                _request.ContentLength = postBytes.Length;
+                request.ContentLength = postBytes.Length;
 
-                Stream postStream = _request.GetRequestStream();
+                Stream postStream = request.GetRequestStream();
                 postStream.Write(postBytes, 0, postBytes.Length);
                 postStream.Close();
 
-                StreamReader reader = new StreamReader(_request.GetResponse().GetResponseStream());
-                string response = reader.ReadToEnd();
+                StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
+                reader.ReadToEnd();
             }
             catch
             {
