@@ -26,12 +26,12 @@ namespace ChatFlow {
         public static DependencyProperty AlertTextProperty =
             DependencyProperty.Register("AlertText", typeof(string), typeof(Alert));
 
-        public static DependencyProperty ContactInformationVisiblityProperty =
-            DependencyProperty.Register("ContactInformationVisiblity", typeof(Visibility), typeof(Alert),
+        public static DependencyProperty ContactInformationVisibilityProperty =
+            DependencyProperty.Register("ContactInformationVisibility", typeof(Visibility), typeof(Alert),
                                         new PropertyMetadata(Visibility.Visible));
 
-        public static DependencyProperty NotifcationVisiblityProperty =
-            DependencyProperty.Register("NotifcationVisiblity", typeof(Visibility), typeof(Alert),
+        public static DependencyProperty NotificationVisibilityProperty =
+            DependencyProperty.Register("NotificationVisibility", typeof(Visibility), typeof(Alert),
                                         new PropertyMetadata(Visibility.Hidden));
 
         public readonly Contact contact;
@@ -49,19 +49,19 @@ namespace ChatFlow {
         }
 
         /// <summary>
-        /// Gets or sets the ContactInformation visiblity for this instance.
+        /// Gets or sets the ContactInformation visibility for this instance.
         /// </summary>
-        public Visibility ContactInformationVisiblity {
-            get { return (Visibility)GetValue(ContactInformationVisiblityProperty); }
-            set { SetValue(ContactInformationVisiblityProperty, value); }
+        public Visibility ContactInformationVisibility {
+            get { return (Visibility)GetValue(ContactInformationVisibilityProperty); }
+            set { SetValue(ContactInformationVisibilityProperty, value); }
         }
 
         /// <summary>
-        /// Gets or sets the Notifcation visiblity for this instance.
+        /// Gets or sets the Notification visibility for this instance.
         /// </summary>
-        public Visibility NotifcationVisiblity {
-            get { return (Visibility)GetValue(NotifcationVisiblityProperty); }
-            set { SetValue(NotifcationVisiblityProperty, value); }
+        public Visibility NotificationVisibility {
+            get { return (Visibility)GetValue(NotificationVisibilityProperty); }
+            set { SetValue(NotificationVisibilityProperty, value); }
         }
 
         #endregion Properties
@@ -147,8 +147,8 @@ namespace ChatFlow {
                 _contactList = contactList;
                 this.contact = contact;
                 UserPicture.ImageSource = contact.PicSquare;
-                ContactInformationVisiblity = Visibility.Visible;
-                NotifcationVisiblity = Visibility.Hidden;
+                ContactInformationVisibility = Visibility.Visible;
+                NotificationVisibility = Visibility.Hidden;
                 SetupAlert();
             } catch {
                 Close();
@@ -163,8 +163,8 @@ namespace ChatFlow {
         public Alert(ContactList contactList, NotificationItem notification) {
             InitializeComponent();
             _contactList = contactList;
-            ContactInformationVisiblity = Visibility.Hidden;
-            NotifcationVisiblity = Visibility.Visible;
+            ContactInformationVisibility = Visibility.Hidden;
+            NotificationVisibility = Visibility.Visible;
             Title = notification.title_text;
             NotificationIcon.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(notification.app_icon_url));
             SetupAlert();

@@ -35,14 +35,14 @@ namespace ChatFlow
         private ThumbnailToolbarButton _w7ButtonLogOut;
 
         private static FacebookChat.ChatClient _client;
-        public Visibility ExtendedTextVisiblity
+        public Visibility ExtendedTextVisibility
         {
-            get { return (Visibility)GetValue(ExtendedTextVisiblityProperty); }
-            set { SetValue(ExtendedTextVisiblityProperty, value); }
+            get { return (Visibility)GetValue(ExtendedTextVisibilityProperty); }
+            set { SetValue(ExtendedTextVisibilityProperty, value); }
         }
 
-        public static readonly DependencyProperty ExtendedTextVisiblityProperty =
-            DependencyProperty.Register("ExtendedTextVisiblity", typeof(Visibility), typeof(ContactList), new PropertyMetadata(Visibility.Collapsed));
+        public static readonly DependencyProperty ExtendedTextVisibilityProperty =
+            DependencyProperty.Register("ExtendedTextVisibility", typeof(Visibility), typeof(ContactList), new PropertyMetadata(Visibility.Collapsed));
         
         private static HiddenWindow _hiddenWindow;
 
@@ -70,10 +70,10 @@ namespace ChatFlow
             get { return _newsFeedCollection; }
         }
 
-        private readonly ObservableCollection<NotificationItem> _notifcationsCollection = new ObservableCollection<NotificationItem>();
-        public ObservableCollection<NotificationItem> NotifcationsCollection
+        private readonly ObservableCollection<NotificationItem> _notificationsCollection = new ObservableCollection<NotificationItem>();
+        public ObservableCollection<NotificationItem> NotificationsCollection
         {
-            get { return _notifcationsCollection; }
+            get { return _notificationsCollection; }
         }
 
         
@@ -267,7 +267,7 @@ namespace ChatFlow
 
         private void ContactList_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            ExtendedTextVisiblity = e.NewSize.Width > 700 ? Visibility.Visible : Visibility.Collapsed;
+            ExtendedTextVisibility = e.NewSize.Width > 700 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void SetTrayIcon(System.Drawing.Icon icon)
@@ -565,7 +565,7 @@ namespace ChatFlow
             invisibleItem.Header = Translate.T("Invisible");
             invisibleItem.IsCheckable = true;
             invisibleItem.Icon = (UserNameButton.ContextMenu.Items[2] as MenuItem).Icon;
-            invisibleItem.Click += OfflineMenuItem_Click;
+            invisibleItem.Click += InvisibleMenuItem_Click;
             if (Client.User.Status == UserStatus.Invisible)
             {
                 invisibleItem.IsChecked = true;
@@ -894,7 +894,7 @@ namespace ChatFlow
                 return;
             }
 
-            NotifcationsCollection.Clear();
+            NotificationsCollection.Clear();
             int unreadCount = 0;
             foreach (var notification in notificationItems)
             {
@@ -906,7 +906,7 @@ namespace ChatFlow
                 {
                     unreadCount++;
                 }
-                NotifcationsCollection.Add(notification);
+                NotificationsCollection.Add(notification);
             }
 
             NotificationsBubble.Content = unreadCount.ToString();
@@ -917,12 +917,12 @@ namespace ChatFlow
             if (notificationItems.Count == 0)
             {
                 NotificationsListView.Visibility = Visibility.Collapsed;
-                NoNotifcationsAvailable.Visibility = Visibility.Visible;
+                NoNotificationsAvailable.Visibility = Visibility.Visible;
             }
             else
             {
                 NotificationsListView.Visibility = Visibility.Visible;
-                NoNotifcationsAvailable.Visibility = Visibility.Collapsed;
+                NoNotificationsAvailable.Visibility = Visibility.Collapsed;
 
                 if (!Settings.Values.NotificationsClear && unreadCount > 0)
                 {
@@ -1379,7 +1379,7 @@ namespace ChatFlow
 
                 userStore.Items.Add(item);
             }
-            userStore.IsEnabled = userStore.Items.Count == 0 ? false : true;
+            userStore.IsEnabled = userStore.Items.Count != 0;
         }
 
         private void ContactList_Closing(object sender, CancelEventArgs e)
@@ -1661,7 +1661,7 @@ namespace ChatFlow
                 SearchContacts.Clear();
                 OnlineContacts.Clear();
                 NewsFeed.Clear();
-                NotifcationsCollection.Clear();
+                NotificationsCollection.Clear();
                 Alert.CloseAll();
 
                 if (Client != null)
@@ -1707,7 +1707,7 @@ namespace ChatFlow
                 UserImage.IsClickable = false;
                 UserImage.ToolTip = null;
                 NotificationsListView.Visibility = Visibility.Collapsed;
-                NoNotifcationsAvailable.Visibility = Visibility.Visible;
+                NoNotificationsAvailable.Visibility = Visibility.Visible;
                 MarkAsRead.Visibility = Visibility.Collapsed;
                 userImageLoading.Visibility = Visibility.Collapsed;
                 nameDropDown.Visibility = Visibility.Collapsed;
@@ -1950,7 +1950,7 @@ namespace ChatFlow
             MarkAsRead.Visibility = Visibility.Collapsed;
             NotificationsBubble.Content = string.Empty;
             NotificationsBubble.Visibility = Visibility.Collapsed;
-            _client.Notifications.MarkAllAsReadAsync(NotifcationsCollection.ToArray());
+            _client.Notifications.MarkAllAsReadAsync(NotificationsCollection.ToArray());
         }
 
         internal void ExitProperly()
@@ -1976,12 +1976,12 @@ namespace ChatFlow
             ContactListTab.SelectedIndex = 1;
         }
 
-        private void seLogOut(object sender, RoutedEventArgs e)
+        private void NotificationLogOut_Click(object sender, RoutedEventArgs e)
         {
             LogOut(true);
         }
 
-        private void seLogIn(object sender, RoutedEventArgs e)
+        private void NotificationLogIn_Click(object sender, RoutedEventArgs e)
         {
             LogOut(true);
             LogIn();
@@ -1998,7 +1998,7 @@ namespace ChatFlow
             SetUserStatus(UserStatus.Idle);
         }
 
-        private void OfflineMenuItem_Click(object sender, RoutedEventArgs e)
+        private void InvisibleMenuItem_Click(object sender, RoutedEventArgs e)
         {
             if (Client == null)
             {

@@ -245,14 +245,14 @@ namespace ChatFlow
             HistoryViewer.Document.Blocks.CopyTo(blocks, 0);
             HistoryViewer.Document.Blocks.Clear();
 
-            while (_removeMessgaes > 0)
+            while (_removeMessages > 0)
             {
                 try
                 {
                     messages.RemoveAt(messages.Count - 1);
                 }
                 catch { }
-                _removeMessgaes--;
+                _removeMessages--;
             }
 
             foreach (var msg in messages)
@@ -468,9 +468,9 @@ namespace ChatFlow
         #region General
 
         bool _loadedHistory;
-        int _removeMessgaes;
+        int _removeMessages;
 
-        static Random r = new Random(DateTime.Now.Millisecond);
+        static Random random = new Random(DateTime.Now.Millisecond);
 
         internal void AddMessage(MessageBase message, MessageEventArgs e)
         {
@@ -554,24 +554,24 @@ namespace ChatFlow
                     (e != null && e.Failed) ||
                     (DateTime.Now - _lastMessage.Time).TotalMinutes > 2)
                 {
-                    StringBuilder uxaml = new StringBuilder();
-                    uxaml.Append("<Paragraph xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Margin=\"0\" Padding=\"0\" xml:space=\"preserve\" FontFamily=\"Segoe UI\" FontSize=\"13\">");
+                    StringBuilder headerXaml = new StringBuilder();
+                    headerXaml.Append("<Paragraph xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" Margin=\"0\" Padding=\"0\" xml:space=\"preserve\" FontFamily=\"Segoe UI\" FontSize=\"13\">");
 
                     if (e != null && e.Failed)
                     {
                         switch (e.FailedReason)
                         {
                             case EMessageFailedReason.ContactOffline:
-                                uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + String.Format(Translate.T("IMWindow", "FailedOff"), StripHTML(Contact.FirstName)) + "</Run>");
+                                headerXaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + String.Format(Translate.T("IMWindow", "FailedOff"), StripHTML(Contact.FirstName)) + "</Run>");
                                 break;
                             case EMessageFailedReason.Offensive:
-                                uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedOffense") + "</Run>");
+                                headerXaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedOffense") + "</Run>");
                                 break;
                             case EMessageFailedReason.NotOnline:
-                                uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedNotOn") + "</Run>");
+                                headerXaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "FailedNotOn") + "</Run>");
                                 break;
                             default:
-                                uxaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "Failed") + "</Run>");
+                                headerXaml.Append("<Run FontWeight=\"Bold\" Foreground=\"#FF0000\">" + Translate.T("IMWindow", "Failed") + "</Run>");
                                 break;
                         }
                     }
@@ -580,12 +580,12 @@ namespace ChatFlow
                         
                     	if (message is HistoryMessage)
                     	{
-                    		uxaml.Append(String.Format(
+                    		headerXaml.Append(String.Format(
                                 "<Run Foreground=\"#CC999999\" >" + Translate.T("IMWindow", "HistoryF") + "</Run>",
                             	StripHTML(Client.User.FirstName), message.Time.ToShortDateString(), message.Time.ToShortTimeString()));
                     	}
                     	else			                                 
-							uxaml.Append(
+							headerXaml.Append(
                                 String.Format(
                                     "<Run Foreground=\"#666\" >{0} ({1}):</Run>", StripHTML(Client.User.FirstName),
                                     DateTime.Now.ToShortTimeString()));                        
@@ -594,30 +594,30 @@ namespace ChatFlow
                     {
                     	if (message is HistoryMessage)
                     	{
-                    		uxaml.Append("<Run Foreground=\"#CC3B5998\" >");
+                    		headerXaml.Append("<Run Foreground=\"#CC3B5998\" >");
                             
                             
-                        	uxaml.Append(String.Format(Translate.T("IMWindow", "HistoryF"),
+                        	headerXaml.Append(String.Format(Translate.T("IMWindow", "HistoryF"),
                                                    StripHTML(Contact.FirstName),
 							            		   message.Time.ToShortDateString(),
 							            		   message.Time.ToShortTimeString()));
                     	}
                     	else 
                     	{
-                            uxaml.Append("<Run Foreground=\"{DynamicResource DarkTextColor}\" >");
-                            uxaml.Append(String.Format("{0} ({1}):", StripHTML(Contact.FirstName),
+                            headerXaml.Append("<Run Foreground=\"{DynamicResource DarkTextColor}\" >");
+                            headerXaml.Append(String.Format("{0} ({1}):", StripHTML(Contact.FirstName),
                                 DateTime.Now.ToShortTimeString()));                       
                     	}
 
-                    	uxaml.Append("</Run>");
+                    	headerXaml.Append("</Run>");
                     }
 
-                    uxaml.Append("</Paragraph>");
-                    StringReader stringReader = new StringReader(uxaml.ToString());
-                    XmlReader xmlReader = XmlReader.Create(stringReader);
+                    headerXaml.Append("</Paragraph>");
+                    StringReader headerStringReader = new StringReader(headerXaml.ToString());
+                    XmlReader headerXmlReader = XmlReader.Create(headerStringReader);
 
-                    Paragraph paragraph = (Paragraph)XamlReader.Load(xmlReader);
-                    HistoryViewer.Document.Blocks.Add(paragraph);
+                    Paragraph headerParagraph = (Paragraph)XamlReader.Load(headerXmlReader);
+                    HistoryViewer.Document.Blocks.Add(headerParagraph);
                 }
 
                 if (e != null && e.Failed)
@@ -696,26 +696,26 @@ namespace ChatFlow
 
                 xaml.Append("</Paragraph>");
 
-                StringReader stringReader2 = new StringReader(xaml.ToString());
-                XmlReader xmlReader2 = XmlReader.Create(stringReader2);
+                StringReader messageStringReader = new StringReader(xaml.ToString());
+                XmlReader messageXmlReader = XmlReader.Create(messageStringReader);
 
-                Paragraph paragraph2 = (Paragraph)XamlReader.Load(xmlReader2);
+                Paragraph messageParagraph = (Paragraph)XamlReader.Load(messageXmlReader);
 
                 if (pNeedsEvent)
                 {
-                    foreach (var h in paragraph2.Inlines.OfType<Hyperlink>())
+                    foreach (var h in messageParagraph.Inlines.OfType<Hyperlink>())
                         h.RequestNavigate += Hyperlink_RequestNavigate;
                 }
 
-                HistoryViewer.Document.Blocks.Add(paragraph2);
+                HistoryViewer.Document.Blocks.Add(messageParagraph);
 
                 ScrollToBottom();
 
-                _removeMessgaes++;
+                _removeMessages++;
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                MessageBox.Show("Error adding message (" + e2.Message + ")\r\n:" + message.Text);
+                MessageBox.Show("Error adding message (" + ex.Message + ")\r\n:" + message.Text);
             }
         }
 
@@ -746,10 +746,10 @@ namespace ChatFlow
             e.Handled = true;
         }
 
-        ScrollViewer _histryscrollViewer;
+        ScrollViewer _historyScrollViewer;
         void ScrollToBottom()
         {
-            if (_histryscrollViewer == null && 
+            if (_historyScrollViewer == null && 
                 VisualTreeHelper.GetChildrenCount(HistoryViewer) > 0)
             {
                 var border = VisualTreeHelper.GetChild(HistoryViewer, 0);
@@ -758,12 +758,12 @@ namespace ChatFlow
                 var decorator = VisualTreeHelper.GetChild(border, 0) as Decorator;
                 if (decorator == null) return;
 
-                _histryscrollViewer = decorator.Child as ScrollViewer;
+                _historyScrollViewer = decorator.Child as ScrollViewer;
             }
 
-            if (_histryscrollViewer == null) return;
-            _histryscrollViewer.ScrollToBottom();
-            _histryscrollViewer.ScrollToEnd();
+            if (_historyScrollViewer == null) return;
+            _historyScrollViewer.ScrollToBottom();
+            _historyScrollViewer.ScrollToEnd();
         }
 
         //Replaces < and > with &lt; and &gt; to prevent HTML or XAML injection
@@ -848,14 +848,14 @@ namespace ChatFlow
                             string randomString = "";
                             for (int c = 0; c < 8; c++)
                             {
-                                randomString += ((char)r.Next(97, 122));
+                                randomString += ((char)random.Next(97, 122));
                             }
                             while (File.Exists(Cache.Path + "\\" + Translate.T("IMWindow", "Temp") + randomString + ".png"))
                             {
                                 // in the very unlikely event of the file already existing
                                 for (int c = 0; c < 8; c++)
                                 {
-                                    randomString += ((char)r.Next(97, 122));
+                                    randomString += ((char)random.Next(97, 122));
                                 }
                             }
                             var fs = new FileStream(Cache.Path + "\\" + Translate.T("IMWindow", "Temp") + randomString + ".png", FileMode.Create);

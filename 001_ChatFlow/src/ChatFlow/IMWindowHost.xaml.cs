@@ -20,10 +20,10 @@ namespace ChatFlow
 	public partial class IMWindowHost : ChatFlowWindow
 	{
         #region Files
-        public static DependencyProperty ExtendedTextVisiblityProperty =
-            DependencyProperty.Register("ExtendedTextVisiblity", typeof(Visibility), typeof(IMWindowHost), new PropertyMetadata(Visibility.Collapsed));
+        public static DependencyProperty ExtendedTextVisibilityProperty =
+            DependencyProperty.Register("ExtendedTextVisibility", typeof(Visibility), typeof(IMWindowHost), new PropertyMetadata(Visibility.Collapsed));
 
-        public Visibility ExtendedTextVisiblity { get { return (Visibility)GetValue(ExtendedTextVisiblityProperty); } set { SetValue(ExtendedTextVisiblityProperty, value); } }
+        public Visibility ExtendedTextVisibility { get { return (Visibility)GetValue(ExtendedTextVisibilityProperty); } set { SetValue(ExtendedTextVisibilityProperty, value); } }
         #endregion
 
         #region Private fields
@@ -277,7 +277,7 @@ namespace ChatFlow
 		internal IMWindowHost(ContactList contactList)
 		{
 			InitializeComponent();
-            ExtendedTextVisiblity = Visibility.Collapsed;
+            ExtendedTextVisibility = Visibility.Collapsed;
 			_contactList = contactList;
 
 			SourceInitialized += IMWindowHost_SourceInitialized;
@@ -316,7 +316,7 @@ namespace ChatFlow
             {
                 _w7buttonSendFile = new ThumbnailToolbarButton(Properties.Resources.sendFile7, Translate.T("IMWindow", "SendFile"));
                 _w7buttonSendFile.Visible = Settings.Values.FileSending;
-                _w7buttonSendFile.Click += (ss, ee) => SendPic_Click(null, null);
+                _w7buttonSendFile.Click += (ss, ee) => SendFile_Click(null, null);
                 _w7buttonSave = new ThumbnailToolbarButton(Properties.Resources.save7, Translate.T("IMWindow", "SaveConv"));
                 _w7buttonSave.Click += (ss, ee) => Save_Click(null, null);
                 _w7buttonClear = new ThumbnailToolbarButton(Properties.Resources.clear7, Translate.T("IMWindow", "ClearConv"));
@@ -372,7 +372,7 @@ namespace ChatFlow
                     }
                 }
                 menuItem.Icon = new Image { Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"pack://application:,,,/ChatFlowUI;component/Images/Icons/sendFileDark16.png")) };
-                menuItem.Click += SendPic_Click;
+                menuItem.Click += SendFile_Click;
                 ChatFlowMenu.Items.Add(menuItem);
 		        ChatFlowMenu.Items.Add(new Separator());
 		    }
@@ -694,7 +694,7 @@ namespace ChatFlow
 		}
 		#endregion
 		
-        private void SendPic_Click(object sender, RoutedEventArgs e)
+        private void SendFile_Click(object sender, RoutedEventArgs e)
 		{
 			if (CurrentIMWindow == null) return;
 			if (CurrentIMWindow.SendingFile || _contactList.Client == null)
@@ -707,7 +707,7 @@ namespace ChatFlow
         
         private void sendFileButton_Click(object sender, RoutedEventArgs e)
         {
-            SendPic_Click(null, null);
+            SendFile_Click(null, null);
         }
 
         private void saveConv_Click(object sender, RoutedEventArgs e)
