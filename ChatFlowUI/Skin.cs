@@ -9,7 +9,7 @@ namespace ChatFlowUI
 	/// </summary>
 	public static class Skin
 	{
-		private static Visibility _starVisibilty = Visibility.Visible;
+		private static Visibility _starVisibility = Visibility.Visible;
 		private static double _userImageSize = 35;
 
 		public static event EventHandler<PropertyChangedEventArgs> StaticPropertyChanged;
@@ -34,10 +34,10 @@ namespace ChatFlowUI
 		/// <summary>
 		/// Whether the favourite stars of the contact list show.
 		/// </summary>
-		public static Visibility StarVisibilty
+		public static Visibility StarVisibility
 		{
-			get { return _starVisibilty; }
-			set { _starVisibilty = value; OnStaticPropertyChanged("StarVisibilty"); }
+			get { return _starVisibility; }
+			set { _starVisibility = value; OnStaticPropertyChanged("StarVisibility"); }
 		}
 
 		/// <summary>

@@ -8,7 +8,7 @@ using System.Windows.Media;
 namespace ChatFlowUI
 {
 	/// <summary>
-	/// The favourite star of a contact (its DataContext): filled when Starred, shown as Skin.StarVisibilty says.
+	/// The favourite star of a contact (its DataContext): filled when Starred, shown as Skin.StarVisibility says.
 	/// </summary>
 	public class StarButton : ContentControl
 	{
@@ -18,7 +18,7 @@ namespace ChatFlowUI
 			star.SetBinding(TextBlock.TextProperty, new Binding("Starred") { Converter = new StarConverter() });
 			// ContactList_PreviewMouseDown finds the StarButton 4 visual levels above the clicked star: Border, Border, ContentPresenter.
 			Content = new Border { Child = new Border { Child = star } };
-			SetBinding(VisibilityProperty, new Binding { Path = new PropertyPath("(0)", typeof(Skin).GetProperty("StarVisibilty")) });
+			SetBinding(VisibilityProperty, new Binding { Path = new PropertyPath("(0)", typeof(Skin).GetProperty("StarVisibility")) });
 		}
 
 		private class StarConverter : IValueConverter

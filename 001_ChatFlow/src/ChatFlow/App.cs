@@ -40,7 +40,7 @@ namespace ChatFlow
             {
                 Cache.ClearIfDue();
                 Skin.UserImageSize = Settings.Values.DisplayPictureSize;
-                Skin.StarVisibilty = Settings.Values.EnableFavSort && Settings.Values.ContactFavouriteSorting == 1 ? Visibility.Visible : Visibility.Collapsed;
+                Skin.StarVisibility = Settings.Values.EnableFavSort && Settings.Values.ContactFavouriteSorting == 1 ? Visibility.Visible : Visibility.Collapsed;
                 RunAtStartUp.Ensure();
                 new ContactList();
             };

@@ -81,9 +81,9 @@ namespace ChatFlow
         private UserIdle _userIdle;
         private readonly System.Windows.Forms.NotifyIcon _tray;
 
-        private static readonly BitmapImage available8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/available8x8.png", UriKind.Absolute));
-        private static readonly BitmapImage idle8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/idle8x8.png", UriKind.Absolute));
-        private static readonly BitmapImage offline8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/offline8x8.png", UriKind.Absolute));
+        private static readonly BitmapImage available8x8 = new BitmapImage(ChatFlowUI.Skin.available8x8);
+        private static readonly BitmapImage idle8x8 = new BitmapImage(ChatFlowUI.Skin.idle8x8);
+        private static readonly BitmapImage offline8x8 = new BitmapImage(ChatFlowUI.Skin.offline8x8);
 
         private ContactCache _cacheManager;
         public ContactCache CacheManager

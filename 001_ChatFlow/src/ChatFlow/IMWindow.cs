@@ -43,9 +43,9 @@ namespace ChatFlow
         System.Timers.Timer _typingTimer;
         private readonly Dictionary<long, SendMessage> _sentMessages = new Dictionary<long, SendMessage>();
         ContactCacheData _contactData;
-        static readonly BitmapImage available8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/available8x8.png", UriKind.Absolute));
-        static readonly BitmapImage idle8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/idle8x8.png", UriKind.Absolute));
-        static readonly BitmapImage offline8x8 = new BitmapImage(new Uri("pack://application:,,,/ChatFlowUI;component/Images/offline8x8.png", UriKind.Absolute));
+        static readonly BitmapImage available8x8 = new BitmapImage(ChatFlowUI.Skin.available8x8);
+        static readonly BitmapImage idle8x8 = new BitmapImage(ChatFlowUI.Skin.idle8x8);
+        static readonly BitmapImage offline8x8 = new BitmapImage(ChatFlowUI.Skin.offline8x8);
 #pragma warning disable
         private string lastTypingText = string.Empty;
 

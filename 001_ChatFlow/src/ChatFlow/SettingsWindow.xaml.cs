@@ -191,11 +191,11 @@ namespace ChatFlow
             // Show / Hide favorites star
             if (!Settings.Values.EnableFavSort)
             {
-                Skin.StarVisibilty = Visibility.Collapsed;
+                Skin.StarVisibility = Visibility.Collapsed;
             }
             else
             {
-                Skin.StarVisibilty = Settings.Values.ContactFavouriteSorting == 1 ? Visibility.Visible : Visibility.Collapsed;
+                Skin.StarVisibility = Settings.Values.ContactFavouriteSorting == 1 ? Visibility.Visible : Visibility.Collapsed;
             }
 
             Settings.Save();
