@@ -20,9 +20,9 @@ namespace ChatFlow
         public CropWindow(string filePath)
         {
             InitializeComponent();
-            topleft.PreviewMouseDown += new MouseButtonEventHandler(topleft_MouseDown);
-            topleft.PreviewMouseMove += new MouseEventHandler(topleft_MouseMove);
-            topleft.PreviewMouseUp += new MouseButtonEventHandler(elMouseUp);
+            topLeft.PreviewMouseDown += new MouseButtonEventHandler(topLeft_MouseDown);
+            topLeft.PreviewMouseMove += new MouseEventHandler(topLeft_MouseMove);
+            topLeft.PreviewMouseUp += new MouseButtonEventHandler(elMouseUp);
             topRight.PreviewMouseDown += new MouseButtonEventHandler(topRight_PreviewMouseDown);
             topRight.PreviewMouseMove += new MouseEventHandler(topRight_PreviewMouseMove);
             topRight.PreviewMouseUp += new MouseButtonEventHandler(elMouseUp);
@@ -45,8 +45,8 @@ namespace ChatFlow
 
         void CropWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            Canvas.SetLeft(topleft, 0);
-            Canvas.SetTop(topleft, 0);
+            Canvas.SetLeft(topLeft, 0);
+            Canvas.SetTop(topLeft, 0);
             Canvas.SetLeft(bottomLeft, 0);
             Canvas.SetTop(bottomLeft, CropImage.ActualHeight - bottomLeft.Width);
             Canvas.SetLeft(topRight, CropImage.ActualWidth - topRight.Width);
@@ -65,7 +65,7 @@ namespace ChatFlow
             {
                 TopRow.Height = new GridLength(GetTop(topRight));
                 RightColumn.Width = new GridLength(canv.ActualWidth - GetLeft(topRight) - topRight.Width);
-                LeftColumn.Width = new GridLength(GetLeft(topleft));
+                LeftColumn.Width = new GridLength(GetLeft(topLeft));
                 BottomRow.Height = new GridLength(canv.ActualHeight - GetTop(bottomRight) - bottomRight.Height);
             }
             catch
@@ -94,11 +94,11 @@ namespace ChatFlow
             else
                 Canvas.SetLeft(bottomLeft, pos.X - bottomLeft.Width / 2);
 
-            Canvas.SetLeft(topleft, Canvas.GetLeft(bottomLeft));
+            Canvas.SetLeft(topLeft, Canvas.GetLeft(bottomLeft));
 
 
-            if (pos.Y - bottomLeft.Height / 2 <= 0 || pos.Y <= GetTop(topleft) + topleft.Height + bottomLeft.Height / 2 + 1)
-                Canvas.SetTop(bottomLeft, GetTop(topleft) + topleft.Height);
+            if (pos.Y - bottomLeft.Height / 2 <= 0 || pos.Y <= GetTop(topLeft) + topLeft.Height + bottomLeft.Height / 2 + 1)
+                Canvas.SetTop(bottomLeft, GetTop(topLeft) + topLeft.Height);
             else if (pos.Y >= canv.ActualHeight - bottomLeft.Height)
                 Canvas.SetTop(bottomLeft, canv.ActualHeight - bottomLeft.Height);
             else
@@ -139,7 +139,7 @@ namespace ChatFlow
             trMouseDown = true;
         }
 
-        void topleft_MouseDown(object sender, MouseButtonEventArgs e)
+        void topLeft_MouseDown(object sender, MouseButtonEventArgs e)
         {
             tlMouseDown = true;
         }
@@ -170,8 +170,8 @@ namespace ChatFlow
             Canvas.SetLeft(topRight, Canvas.GetLeft(bottomRight));
 
 
-            if (pos.Y - bottomRight.Height / 2 <= 0 || pos.Y <= GetTop(topleft) + topleft.Height + bottomRight.Height / 2 + 1)
-                Canvas.SetTop(bottomRight, GetTop(topleft) + topleft.Height);
+            if (pos.Y - bottomRight.Height / 2 <= 0 || pos.Y <= GetTop(topLeft) + topLeft.Height + bottomRight.Height / 2 + 1)
+                Canvas.SetTop(bottomRight, GetTop(topLeft) + topLeft.Height);
             else if (pos.Y >= canv.ActualHeight - bottomRight.Height)
                 Canvas.SetTop(bottomRight, canv.ActualHeight - bottomRight.Height);
             else
@@ -191,8 +191,8 @@ namespace ChatFlow
             // PERFORM SOME CHECKS ON THE POSITION OF THE ELLIPSE
             if (pos.X >= canv.ActualWidth - topRight.Width)
                 Canvas.SetLeft(topRight, canv.ActualWidth - topRight.Width);
-            else if (pos.X <= GetLeft(topleft) + topleft.Width + topRight.Width / 2)
-                Canvas.SetLeft(topRight, GetLeft(topleft) + topleft.Width + 1);
+            else if (pos.X <= GetLeft(topLeft) + topLeft.Width + topRight.Width / 2)
+                Canvas.SetLeft(topRight, GetLeft(topLeft) + topLeft.Width + 1);
             else
                 Canvas.SetLeft(topRight, pos.X - topRight.Width / 2);
 
@@ -205,11 +205,11 @@ namespace ChatFlow
                 Canvas.SetTop(topRight, GetTop(bottomRight) - topRight.Height - 1);
             else
                 Canvas.SetTop(topRight, pos.Y - topRight.Height / 2);
-            Canvas.SetTop(topleft, Canvas.GetTop(topRight));
+            Canvas.SetTop(topLeft, Canvas.GetTop(topRight));
             UpdateMask();
         }
 
-        void topleft_MouseMove(object sender, MouseEventArgs e)
+        void topLeft_MouseMove(object sender, MouseEventArgs e)
         {
             if (!tlMouseDown)
                 return;
@@ -217,24 +217,24 @@ namespace ChatFlow
             Point pos = new Point(e.GetPosition(canv).X, e.GetPosition(canv).Y);
 
             // PERFORM SOME CHECKS ON THE POSITION OF THE ELLIPSE
-            if (pos.X - topleft.Width / 2 <= 0)
-                Canvas.SetLeft(topleft, 0);
-            else if (pos.X >= GetLeft(topRight) - topleft.Width)
-                Canvas.SetLeft(topleft, GetLeft(topRight) - topleft.Width);
+            if (pos.X - topLeft.Width / 2 <= 0)
+                Canvas.SetLeft(topLeft, 0);
+            else if (pos.X >= GetLeft(topRight) - topLeft.Width)
+                Canvas.SetLeft(topLeft, GetLeft(topRight) - topLeft.Width);
             else
-                Canvas.SetLeft(topleft, pos.X - topleft.Width / 2);
+                Canvas.SetLeft(topLeft, pos.X - topLeft.Width / 2);
 
-            Canvas.SetLeft(bottomLeft, Canvas.GetLeft(topleft));
+            Canvas.SetLeft(bottomLeft, Canvas.GetLeft(topLeft));
 
 
-            if (pos.Y - topleft.Height / 2 <= 0)
-                Canvas.SetTop(topleft, 0);
+            if (pos.Y - topLeft.Height / 2 <= 0)
+                Canvas.SetTop(topLeft, 0);
             else if (pos.Y >= GetTop(bottomLeft) - bottomLeft.Height / 2)
-                Canvas.SetTop(topleft, GetTop(bottomLeft) - topleft.Height);
+                Canvas.SetTop(topLeft, GetTop(bottomLeft) - topLeft.Height);
             else
-                Canvas.SetTop(topleft, pos.Y - topleft.Height / 2);
+                Canvas.SetTop(topLeft, pos.Y - topLeft.Height / 2);
 
-            Canvas.SetTop(topRight, Canvas.GetTop(topleft));
+            Canvas.SetTop(topRight, Canvas.GetTop(topLeft));
             UpdateMask();
         }
     }
