@@ -997,10 +997,10 @@ namespace ChatFlow
                 case "Status":
                     switch (Client.User.Status)
                     {
-                        case UserStatus.Online: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.available8x8); break;
-                        case UserStatus.Idle: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.idle8x8); break;
+                        case UserStatus.Online: UserStatusIcon.Source = available8x8; break;
+                        case UserStatus.Idle: UserStatusIcon.Source = idle8x8; break;
                         case UserStatus.Invisible:
-                        default: UserStatusIcon.Source = new BitmapImage(ChatFlowUI.Skin.offline8x8); break;
+                        default: UserStatusIcon.Source = offline8x8; break;
                     }
                     UpdateTrayIcon();
                     break;
