@@ -373,7 +373,12 @@ def stream_publish(uid, params):
     if target != uid and target not in WORLD.users[uid]["friends"]:
         return api_error(210, "User not visible")
     text = params.get("message", "")
+    try:
+        links = [(link["text"], link["href"]) for link in json.loads(params.get("action_links") or "[]")]
+    except (ValueError, TypeError, KeyError):
+        return api_error(100, "Invalid parameter: action_links")
     post = WORLD.add_post(uid, target, text)
+    post["links"] = links
     if target == uid:
         WORLD.users[uid]["status"] = text
     else:
@@ -391,9 +396,11 @@ def stream_get(uid, params):
         posts = [p for p in WORLD.posts if p["target"] in seen or p["actor"] in seen]
     posts = sorted(posts, key=lambda p: -p["id"])[:30]
     items = "".join("<stream_post><post_id>%d_%d</post_id><source_id>%d</source_id><actor_id>%d</actor_id>%s<message>%s</message>"
-                    "<likes><count>0</count></likes><comments><count>0</count></comments><permalink>http://www.facebook.com/profile.php?id=%d&amp;story=%d</permalink></stream_post>"
+                    "<likes><count>0</count></likes><comments><count>0</count></comments><permalink>http://www.facebook.com/profile.php?id=%d&amp;story=%d</permalink>%s</stream_post>"
                     % (p["target"], p["id"], p["target"], p["actor"], "<target_id>%d</target_id>" % p["target"] if p["actor"] != p["target"] else "",
-                       escape(p["message"]), p["target"], p["id"]) for p in posts)
+                       escape(p["message"]), p["target"], p["id"], '<action_links list="true">%s</action_links>' % "".join(
+                           "<action_link><text>%s</text><href>%s</href></action_link>" % (escape(t), escape(h)) for t, h in p["links"]) if p.get("links") else "")
+                    for p in posts)
     people = {p["actor"] for p in posts} | {p["target"] for p in posts}
     profiles = "".join("<profile><id>%d</id><url>http://www.facebook.com/profile.php?id=%d</url><name>%s</name><pic_square>%s</pic_square><type>%s</type></profile>"
                        % (pid, pid, escape(WORLD.name(pid)), escape(picture_url(pid, "q")) if pid in WORLD.users else "", "user" if pid in WORLD.users else "page")

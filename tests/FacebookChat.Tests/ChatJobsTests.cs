@@ -22,6 +22,8 @@ namespace FacebookChat.Tests
 				Assert.Equal(UserStatus.Online, ann.User.Status);
 				Assert.Equal("Ann Example", ann.User.Name);
 				Assert.True(File.Exists(ann.User.PicSquare));
+				// A picture address that answers "not found" gives no picture, not its error page.
+				Assert.Null(ann.User.CachePicture("http://profile.ak.fbcdn.net/pics/1_q.jpg", "missing", true));
 			}
 			finally { ann.LogOut(); }
 		}
@@ -269,12 +271,19 @@ namespace FacebookChat.Tests
 				annOfBob.UpdateInformation();
 				Assert.Equal(status, annOfBob.StatusMessage);
 
+				// An action link keeps its quotes, and its post is reported like any other.
+				bool posted = false;
+				ann.User.PublishSucceeded += () => posted = true;
+				ann.User.PublishAction("Try it", "Get \"ChatFlow\"", "http://product.example/download");
+				Assert.True(posted);
+
 				TaskCompletionSource<string> news = new TaskCompletionSource<string>();
 				bob.NewsAvailable += xml => news.TrySetResult(xml);
 				bob.GetNewsAsync();
 				XDocument feed = XDocument.Parse(Wait(news));
 				Assert.Contains(feed.Descendants().Where(e => e.Name.LocalName == "message"), e => e.Value == status);
 				Assert.Contains(feed.Descendants().Where(e => e.Name.LocalName == "name"), e => e.Value == "Ann Example");
+				Assert.Contains(feed.Descendants().Where(e => e.Name.LocalName == "text"), e => e.Value == "Get \"ChatFlow\"");
 			}
 			finally { ann.LogOut(); bob.LogOut(); }
 		}

@@ -21,6 +21,17 @@ namespace FacebookChat.Tests
 		}
 
 		[Fact]
+		public void ReadsFractionsExponentsAndSingleQuotedStrings()
+		{
+			JsonParser json = new JsonParser("{\"time\":1262304000.75,\"size\":1.5e3,'text':'it\\'s','list':['a','b']}");
+
+			Assert.Equal(1262304000, JsonParser.GetLong(json.Items, "time"));
+			Assert.Equal(1500, JsonParser.GetLong(json.Items, "size"));
+			Assert.Equal("it's", JsonParser.GetString(json.Items, "text"));
+			Assert.Equal(new object[] { "a", "b" }, JsonParser.GetArray(json.Items, "list"));
+		}
+
+		[Fact]
 		public void ReportsFacebookErrorCodes()
 		{
 			JsonParser json = new JsonParser("for (;;);{\"error\":1356003,\"errorSummary\":\"Offline\",\"errorDescription\":\"The user is offline.\",\"payload\":null}");

@@ -27,6 +27,8 @@ namespace FacebookChat.Tests
 					HttpListenerContext context = listener.GetContext();
 					context.Response.Headers.Add("Set-Cookie", "c_user=100001; expires=Thu, 01-Jan-2037 00:00:01 GMT; path=/; domain=.facebook.com");
 					context.Response.Headers.Add("Set-Cookie", "datr=deleted; expires=Thu, 01-Jan-1970 00:00:01 GMT; path=/");
+					context.Response.Headers.Add("Set-Cookie", "locale=en_GB; Expires=Thu, 01-Jan-2037 00:00:01 GMT; path=/");
+					context.Response.Headers.Add("Set-Cookie", "presence=");
 					context.Response.Headers.Add("Set-Cookie", "lu=Tg7; path=/");
 					context.Response.Headers.Add("Set-Cookie", "sb=YWJjZA==; path=/");
 					context.Response.Close();
@@ -38,6 +40,7 @@ namespace FacebookChat.Tests
 			}
 
 			Assert.Equal(100001, cookies.GetLong("c_user"));
+			Assert.Equal("en_GB", cookies["locale"]);
 			Assert.Equal("Tg7", cookies["lu"]);
 			Assert.Equal("YWJjZA==", cookies["sb"]);
 			Assert.Equal(string.Empty, cookies["datr"]);

@@ -171,7 +171,7 @@ namespace FacebookChat
 		}
 
 		/// <summary>
-		/// Reads the news feed (stream.get) and hands its XML to NewsAvailable.
+		/// Reads the news feed (stream.get) and hands its XML to NewsAvailable, or null when it can't be read.
 		/// </summary>
 		public void GetNewsAsync()
 		{
@@ -182,7 +182,7 @@ namespace FacebookChat
 					string xml = GetStream(null);
 					if (NewsAvailable != null) { NewsAvailable(xml); }
 				}
-				catch { }
+				catch { if (NewsAvailable != null) { NewsAvailable(null); } }
 			});
 		}
 

@@ -112,7 +112,7 @@ namespace FacebookChat
 		}
 
 		/// <summary>
-		/// Downloads a picture into the cache folder and returns its path.
+		/// Downloads a picture into the cache folder and returns its path, or null when the address answers with an error.
 		/// </summary>
 		internal string CachePicture(string url, string kind, bool replace)
 		{
@@ -123,9 +123,12 @@ namespace FacebookChat
 				HttpWebRequest request = HttpExtensions.CreateRequest(url, _client._cookies);
 				using (HttpWebResponse response = HttpExtensions.Response(request, _client._cookies))
 				using (Stream stream = response.GetResponseStream())
-				using (FileStream file = File.Create(path))
 				{
-					stream.CopyTo(file);
+					if (response.StatusCode != HttpStatusCode.OK) { return null; }
+					using (FileStream file = File.Create(path))
+					{
+						stream.CopyTo(file);
+					}
 				}
 			}
 			return path;

@@ -116,7 +116,7 @@ namespace FacebookChat {
 
                         foreach(string part in split) {
                             // expires= contains a ,
-                            if(part.Contains("; expires")) {
+                            if(part.IndexOf("; expires", StringComparison.OrdinalIgnoreCase) != -1) {
                                 overOne = part;
                             } else if(overOne != null) {
                                 asCookies.Add(overOne + part);
@@ -132,7 +132,7 @@ namespace FacebookChat {
                             string key = subSplit[0].Split('=')[0];
                             string value = subSplit[0].Substring(key.Length + 1);
 
-                            if(value.Substring(value.Length - 1) == ";")
+                            if(value.EndsWith(";"))
                                 value = value.Substring(0, value.Length - 1);
 
                             if(value == "deleted") {

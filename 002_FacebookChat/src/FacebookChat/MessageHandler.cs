@@ -314,6 +314,7 @@ namespace FacebookChat {
                     }
                 }
             } catch {
+                _client.ErrorMessage = "Message Parse Exception";
             }
         }
 
@@ -538,9 +539,9 @@ namespace FacebookChat {
                 }
 
                 if(from == 0)
-                    return;
+                    continue;
                 if(to == 0)
-                    return;
+                    continue;
 
                 messages.Add(new HistoryMessage(from, to, text, time));
             }

@@ -130,11 +130,10 @@ namespace FacebookChat
 			post.ID = long.Parse(Serialization.SafeGetElementValue(elt, ns + "source_id"));
 
 			XElement attachment = elt.Element(ns + "attachment");
+			post.AttachmentVisibility = Visibility.Collapsed;
 
 			if (attachment != null)
 			{
-				post.AttachmentVisibility = Visibility.Collapsed;
-
 				if (attachment.Elements().Count() > 1)
 				{
         			post.AttachmentName = Serialization.SafeGetElementValue(attachment, true, ns + "name");

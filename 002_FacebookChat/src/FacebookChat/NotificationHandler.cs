@@ -54,7 +54,7 @@ namespace FacebookChat
 					NotificationsUpdated(notifications);
 				}
 			}
-			catch { }
+			catch { _client.ErrorMessage = "Notifications Update Exception"; }
 		}
 		public void UpdateAsync(int delay)
 		{

@@ -99,7 +99,7 @@ namespace FacebookChat
 				if (string.IsNullOrEmpty(message)) { return; }
 
 				string postData = HttpExtensions.GenerateAPIPostData(Client.User.Secret, new PostData[] {
-					new PostData("action_links", "[{\"text\":\"" + action + "\",\"href\":\"" + actionURL + "\"}]"),
+					new PostData("action_links", "[{\"text\":\"" + HttpUtility.JavaScriptStringEncode(action) + "\",\"href\":\"" + HttpUtility.JavaScriptStringEncode(actionURL) + "\"}]"),
 					new PostData("api_key", ChatClient.APIKey),
 					new PostData("session_key", Client.User.SessionKey), new PostData("message", message),
 					new PostData("method", "stream.publish"),
@@ -107,7 +107,7 @@ namespace FacebookChat
 					new PostData("v", "1.0") });
 
 				HttpWebRequest request = HttpExtensions.CreateRequestWithPost(ChatClient.APIURL, postData, Client._cookies);
-				HttpExtensions.ResponseString(request, Client._cookies);
+				if (!HttpExtensions.ResponseString(request, Client._cookies).Contains("error_response")) { OnPublishSucceeded(); }
 			}
 			catch { }
 		}
@@ -135,7 +135,7 @@ namespace FacebookChat
 				HttpWebResponse response = HttpExtensions.Response(request, _client.Cookies);
 				string location = response.Headers["Location"];
 				response.Close();
-				if (location.Contains("success=1"))
+				if (location != null && location.Contains("success=1"))
 				{
 					_client.User.UpdateInformation();
 					if (ChangeProfilePictureSucceeded != null)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 
@@ -212,7 +213,9 @@ namespace FacebookChat.Json
             }
 
             long parsednumber;
-            long.TryParse(sb.ToString(), out parsednumber);
+            double fraction;
+            if (!long.TryParse(sb.ToString(), out parsednumber) && double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out fraction))
+                parsednumber = (long)fraction;
 
             return parsednumber;
         }
@@ -259,7 +262,7 @@ namespace FacebookChat.Json
             StringBuilder retstring = new StringBuilder();
             char startchar = _code[i];
 
-            if (startchar != '"')
+            if (startchar != '"' && startchar != '\'')
             {
                 return retstring.ToString();
             }
@@ -270,7 +273,7 @@ namespace FacebookChat.Json
                 if (i >= _code.Length)
                     break;
 
-                if (_code[i] == '"')
+                if (_code[i] == startchar)
                 {
                     i++;
                     break;
