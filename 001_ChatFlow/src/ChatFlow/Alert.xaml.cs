@@ -99,6 +99,9 @@ namespace ChatFlow {
             Alert a = OpenAlerts.FirstOrDefault(wAlert => wAlert.contact == contact);
             if (a == null) {
                 a = new Alert(list, contact);
+                if (!OpenAlerts.Contains(a)) {
+                    return;
+                }
             }
             a.AlertText = message;
             a.Title = contact.Name;
@@ -179,7 +182,7 @@ namespace ChatFlow {
                           if (OpenAlerts.Contains(this)) {
                               OpenAlerts.Remove(this);
                           }
-                          AlertRegions[_uniqueNumber] = false;
+                          AlertRegions[_uniqueNumber] = OpenAlerts.Any(alert => alert._uniqueNumber == _uniqueNumber);
                       };
             Closing += Alert_Closing;
             MouseEnter += Alert_MouseEnter;
@@ -188,7 +191,7 @@ namespace ChatFlow {
             ShowActivated = false;
             MouseDown += Alert_MouseDown;
 
-            for (int i = 0; i < 20; i++) {
+            for (int i = 0; i < AlertRegions.Length; i++) {
                 if (!AlertRegions[i]) {
                     _uniqueNumber = i;
                     AlertRegions[_uniqueNumber] = true;

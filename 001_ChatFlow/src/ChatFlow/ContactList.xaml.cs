@@ -520,7 +520,9 @@ namespace ChatFlow
 
             if (activateFennoTecButton)
             {
+                _fennoTecMenu.Opened -= FennoTecMenu_Opened;
                 _fennoTecMenu.Opened += FennoTecMenu_Opened;
+                _fennoTecMenu.Closed -= FennoTecMenu_Closed;
                 _fennoTecMenu.Closed += FennoTecMenu_Closed;
             }
             else

@@ -72,7 +72,7 @@ namespace ChatFlow
             Exception e = error.GetBaseException();
             errorLog += string.Format("Base exception: {0}\r\n", e.Message);
             errorLog += string.Format("TargetSite: {0}\r\n", e.TargetSite);
-            errorLog += string.Format("Source: {0}\r\n", error.Source);
+            errorLog += string.Format("Source: {0}\r\n", e.Source);
             errorLog += string.Format("Inner exception stack trace:\r\n{0}\r\n----\r\n", e.StackTrace);
 
             Exception innerException = error.InnerException;
@@ -135,6 +135,7 @@ namespace ChatFlow
 
                 StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
                 reader.ReadToEnd();
+                reader.Close();
             }
             catch
             {

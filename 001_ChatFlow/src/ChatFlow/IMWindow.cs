@@ -858,14 +858,15 @@ namespace ChatFlow
                                     randomString += ((char)random.Next(97, 122));
                                 }
                             }
-                            var fs = new FileStream(Cache.Path + "\\" + Translate.T("IMWindow", "Temp") + randomString + ".png", FileMode.Create);
-                            var encoder = new PngBitmapEncoder
-                                              {
-                                                  Interlace = PngInterlaceOption.On,
-                                                  Frames = {BitmapFrame.Create(bmp)}
-                                              };
-                            encoder.Save(fs);
-                            fs.Close();
+                            using (var fs = new FileStream(Cache.Path + "\\" + Translate.T("IMWindow", "Temp") + randomString + ".png", FileMode.Create))
+                            {
+                                var encoder = new PngBitmapEncoder
+                                                  {
+                                                      Interlace = PngInterlaceOption.On,
+                                                      Frames = {BitmapFrame.Create(bmp)}
+                                                  };
+                                encoder.Save(fs);
+                            }
 
                             SendFile(Cache.Path + "\\" + Translate.T("IMWindow", "Temp") + randomString + ".png");
 

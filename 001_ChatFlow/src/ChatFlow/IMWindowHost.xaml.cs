@@ -426,7 +426,7 @@ namespace ChatFlow
             try
             {
                 CloseTab(CurrentTab, false);
-            }catch(Exception){}
+            }catch(Exception ex){ ErrorLog.Log(ex); }
 			
 		}
 		

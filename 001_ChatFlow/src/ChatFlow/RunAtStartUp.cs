@@ -54,9 +54,10 @@ namespace ChatFlow {
         /// </summary>
         public static void Ensure() {
             try {
-                var rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-                if (rk.GetValue("ChatFlow") != null) {
-                    rk.SetValue("ChatFlow", "\"" + Application.ExecutablePath + "\"");
+                using (var rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)) {
+                    if (rk.GetValue("ChatFlow") != null) {
+                        rk.SetValue("ChatFlow", "\"" + Application.ExecutablePath + "\"");
+                    }
                 }
             } catch {
             }

@@ -351,7 +351,7 @@ namespace ChatFlow
         {
             foreach (Char c in str)
             {
-                if (!Char.IsNumber(c) && c != '.') return false;
+                if (c < '0' || c > '9') return false;
             }
 
             //If we get here, then the whole string is made up of valid characters.

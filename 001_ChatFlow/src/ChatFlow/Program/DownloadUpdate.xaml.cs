@@ -24,9 +24,9 @@ namespace ChatFlow
             if (_window == null)
             {
                 _window = new DownloadUpdate();
-                _window._url = url;
                 _window.Closed += (sender, e) => _window = null;
             }
+            _window._url = url;
             if (_window.WindowState == WindowState.Minimized)
                 _window.WindowState = WindowState.Normal;
             _window.Show();
