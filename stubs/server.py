@@ -387,6 +387,13 @@ def stream_publish(uid, params):
     return xml("stream.publish", "%d_%d" % (target, post["id"]))
 
 
+def action_links(post):
+    if not post.get("links"):
+        return ""
+    return '<action_links list="true">%s</action_links>' % "".join(
+        "<action_link><text>%s</text><href>%s</href></action_link>" % (escape(text), escape(href)) for text, href in post["links"])
+
+
 def stream_get(uid, params):
     sources = [int(x) for x in params.get("source_ids", "").split(",") if x]
     if sources:
@@ -398,9 +405,7 @@ def stream_get(uid, params):
     items = "".join("<stream_post><post_id>%d_%d</post_id><source_id>%d</source_id><actor_id>%d</actor_id>%s<message>%s</message>"
                     "<likes><count>0</count></likes><comments><count>0</count></comments><permalink>http://www.facebook.com/profile.php?id=%d&amp;story=%d</permalink>%s</stream_post>"
                     % (p["target"], p["id"], p["target"], p["actor"], "<target_id>%d</target_id>" % p["target"] if p["actor"] != p["target"] else "",
-                       escape(p["message"]), p["target"], p["id"], '<action_links list="true">%s</action_links>' % "".join(
-                           "<action_link><text>%s</text><href>%s</href></action_link>" % (escape(t), escape(h)) for t, h in p["links"]) if p.get("links") else "")
-                    for p in posts)
+                       escape(p["message"]), p["target"], p["id"], action_links(p)) for p in posts)
     people = {p["actor"] for p in posts} | {p["target"] for p in posts}
     profiles = "".join("<profile><id>%d</id><url>http://www.facebook.com/profile.php?id=%d</url><name>%s</name><pic_square>%s</pic_square><type>%s</type></profile>"
                        % (pid, pid, escape(WORLD.name(pid)), escape(picture_url(pid, "q")) if pid in WORLD.users else "", "user" if pid in WORLD.users else "page")

@@ -212,9 +212,10 @@ namespace FacebookChat.Json
                 i++; 
             }
 
+            string number = sb.ToString();
             long parsednumber;
             double fraction;
-            if (!long.TryParse(sb.ToString(), out parsednumber) && double.TryParse(sb.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out fraction))
+            if (!long.TryParse(number, out parsednumber) && double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out fraction))
                 parsednumber = (long)fraction;
 
             return parsednumber;
